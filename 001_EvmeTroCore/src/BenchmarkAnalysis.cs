@@ -2,8 +2,6 @@ namespace EvmeTro.Core;
 
 using System.Text.Json;
 
-public enum ExperimentPhase { Baseline, Applying, Optimized, Complete, Abandoned }
-
 public sealed class Experiment
 {
     public Guid Id { get; set; } = Guid.NewGuid();
@@ -66,7 +64,7 @@ public sealed record MeasuredEffect(Guid ExperimentId, Verdict Verdict, double F
         Verdict.Regression => $"Worse: {FpsChange:+0.0;-0.0;0.0}% FPS",
         Verdict.NoMeasurableEffect => "No measurable effect",
         _ => "Not measured"
-    } + (LayerSize > 1 && Verdict != Verdict.NotMeasured ? $" (with {LayerSize - 1} other change{(LayerSize > 2 ? "s" : "")})" : "");
+    } + (LayerSize > 1 && Verdict is not (Verdict.NotEnoughRuns or Verdict.NotComparable) ? $" (with {LayerSize - 1} other change{(LayerSize > 2 ? "s" : "")})" : "");
 
     /// <summary>
     /// A change is off by default only when it was measured alone (layer size 1) and did nothing or

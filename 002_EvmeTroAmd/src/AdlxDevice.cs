@@ -29,7 +29,7 @@ internal sealed class AdlxDevice : IAdlxDevice
     private string _id = "";
     private string _name = "";
 
-    internal AdlxDevice(string id)
+    internal AdlxDevice(string? id)
     {
         if (!Session.Wait(0))
         {

@@ -12,7 +12,7 @@ public sealed class AmdClockDevice : IDirectClockDevice
     private readonly IAdlxDevice _driver;
     private bool _disposed;
 
-    public AmdClockDevice(string deviceId) : this(new AdlxDevice(deviceId))
+    public AmdClockDevice(string? deviceId) : this(new AdlxDevice(deviceId))
     {
     }
 

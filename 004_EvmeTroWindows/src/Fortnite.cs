@@ -26,7 +26,7 @@ public static class FortniteCatalog
     public const string PerformanceMode = "PerformanceMode";
 
     // Build-catalog profile tags.
-    private const ProfileSet P = ProfileSet.Productivity;
+    private const ProfileSet P = ProfileSet.Performance;
     /// <summary>
     /// Short aliases keep the long Make calls readable; they are plain ProfileSet values, so a
     /// bitwise OR such as C | E places an entry in both profiles.
@@ -63,13 +63,13 @@ public static class FortniteCatalog
             string id, string title, string what, string tradeoff,
             ProfileSet profiles, IniTarget[] targets,
             Func<FortniteLaunchReport, bool?>? verify, string group = "",
-            Risk risk = Risk.Safe)
+            Risk risk = Risk.Low)
             => new(
                 new ChangeDescriptor(
-                    Id: id, Title: title, What: what, Evidence: Evidence, Tradeoff: tradeoff,
-                    Reversible: false, StartsProcess: false, Risk: risk, ElevationRequired: true,
-                    GameId: "Fortnite", Profiles: profiles,
-                    Plan: "GameUserSettings.ini " + string.Join("; ", targets.Select(
+                    Id: id, Title: title, Description: what, Source: Evidence, Tradeoff: tradeoff,
+                    Reversible: false, StartsProcess: false, Risk: risk, Administrator: true,
+                    Category: "Fortnite", Profiles: profiles,
+                    Technical: "GameUserSettings.ini " + string.Join("; ", targets.Select(
                         t => $"[{t.Section}] {t.Key}={t.Value()?.ToString() ?? "(removed)"}")),
                     false, group),
                 targets, verify, file, schema);
@@ -96,7 +96,7 @@ public static class FortniteCatalog
              IniTarget.Fixed(Rhi, "PreferredFeatureLevel", "es31", insertable: true)],
             r => r.FeatureLevel is null ? null
                 : r.FeatureLevel.Equals("ES3_1", StringComparison.OrdinalIgnoreCase), group: Rendering,
-            risk: Risk.Safe));
+            risk: Risk.Low));
         // Verification compares RHI and feature level case-sensitively. Any other casing in the
         // report counts as a failure, not as unknown.
         changes.Add(Make("fortnite.rendering-dx11", "Rendering mode: DirectX 11",
@@ -105,20 +105,20 @@ public static class FortniteCatalog
             [IniTarget.Fixed(Rhi, "PreferredRHI", "dx11", insertable: true),
              IniTarget.Fixed(Rhi, "PreferredFeatureLevel", "sm5", insertable: true)],
             r => r.Rhi is null ? null : r.Rhi == "D3D11" && r.FeatureLevel == "SM5", group: Rendering,
-            risk: Risk.ExpertGated));
+            risk: Risk.High));
         changes.Add(Make("fortnite.rendering-dx12", "Rendering mode: DirectX 12",
             "Full-quality renderer on DirectX 12, spreading work across CPU cores.",
             "Shader compilation stutter for the first matches after switching; benchmark after warmup.", Custom,
             [IniTarget.Fixed(Rhi, "PreferredRHI", "dx12", insertable: true),
              IniTarget.Fixed(Rhi, "PreferredFeatureLevel", "sm6", insertable: true)],
             r => r.Rhi is null ? null : r.Rhi == "D3D12" && r.FeatureLevel == "SM6", group: Rendering,
-            risk: Risk.ExpertGated));
+            risk: Risk.High));
         changes.Add(Make("fortnite.vsync-off", "V-Sync off",
             "Stops Fortnite from waiting for the display refresh, removing the FPS ceiling and its input delay.",
             "Possible screen tearing, most visible below the refresh rate.",
-            ProfileSet.Productivity | ProfileSet.Competitive | ProfileSet.Extreme,
+            ProfileSet.Performance | ProfileSet.Competitive | ProfileSet.Extreme,
             [IniTarget.Fixed(Game, "bUseVSync", "False")],
-            r => r.VSync.HasValue ? !r.VSync.Value : null, risk: Risk.Safe));
+            r => r.VSync.HasValue ? !r.VSync.Value : null, risk: Risk.Low));
         // Zero means no limit. Shares GroupFrameCap with the refresh-rate cap, so only one of the
         // two can be chosen.
         changes.Add(Make("fortnite.frame-cap-unlimited", "Frame rate limit: unlimited",
@@ -127,7 +127,7 @@ public static class FortniteCatalog
             ProfileSet.Competitive | ProfileSet.Extreme,
             [IniTarget.Fixed(Game, "FrameRateLimit", "0.000000")],
             r => r.FrameLimit.HasValue ? r.FrameLimit.Value == 0 : null, group: GroupFrameCap,
-            risk: Risk.Safe));
+            risk: Risk.Low));
         // Verification calls refresh() again and accepts any reported limit within 0.5 of it. If
         // the display changes between write and launch, the check can fail.
         changes.Add(Make("fortnite.frame-cap-refresh", "Frame rate limit: display refresh rate",
@@ -136,11 +136,11 @@ public static class FortniteCatalog
             [new IniTarget(Game, "FrameRateLimit", refresh)],
             r => r.FrameLimit.HasValue
                 ? Math.Abs(r.FrameLimit.Value - double.Parse(refresh(), CultureInfo.InvariantCulture)) < 0.5
-                : null, group: GroupFrameCap, risk: Risk.Safe));
+                : null, group: GroupFrameCap, risk: Risk.Low));
         changes.Add(Make("fortnite.motion-blur-off", "Motion blur off", "Turns off motion blur.",
-            "None for competitive play.", ProfileSet.Productivity | ProfileSet.Competitive | ProfileSet.Extreme,
+            "None for competitive play.", ProfileSet.Performance | ProfileSet.Competitive | ProfileSet.Extreme,
             [IniTarget.Fixed(Game, "bMotionBlur", "False")],
-            r => r.MotionBlur.HasValue ? !r.MotionBlur.Value : null, risk: Risk.Safe));
+            r => r.MotionBlur.HasValue ? !r.MotionBlur.Value : null, risk: Risk.Low));
         changes.Add(Make("fortnite.low-effects", "Shadows, lighting and effects lowest",
             "Shadows, global illumination, reflections, post processing, effects, foliage and anti-aliasing at their lowest level.",
             "Flatter lighting and no shadows; some effects are harder to read.", C | E,
@@ -148,11 +148,11 @@ public static class FortniteCatalog
              Scal("PostProcess", 0), Scal("Effects", 0), Scal("Foliage", 0), Scal("AntiAliasing", 0)],
             r => Scal3(r,
                 ("Shadow", 0), ("GlobalIllumination", 0), ("Reflection", 0), ("PostProcess", 0),
-                ("Effects", 0), ("Foliage", 0), ("AntiAliasing", 0)), risk: Risk.Safe));
+                ("Effects", 0), ("Foliage", 0), ("AntiAliasing", 0)), risk: Risk.Low));
         changes.Add(Make("fortnite.view-distance-medium", "View distance: medium",
             "Draws distant objects in less detail.",
             "Distant players and builds can appear later; a competitive tradeoff.", E,
-            [Scal("ViewDistance", 1)], r => Scal3(r, ("ViewDistance", 1)), risk: Risk.ExpertGated));
+            [Scal("ViewDistance", 1)], r => Scal3(r, ("ViewDistance", 1)), risk: Risk.High));
         changes.Add(Make("fortnite.textures-low", "Textures: low",
             "Lowest texture quality, freeing video memory.",
             "Blurry surfaces. Usually little FPS gain on GPUs with 8 GB or more.", E,
@@ -163,27 +163,27 @@ public static class FortniteCatalog
             "Lowest mesh detail in Performance mode.",
             "Simpler shapes at a distance. Only used in Performance mode.", C | E,
             [IniTarget.Fixed(PerformanceMode, "MeshQuality", "0")],
-            null, risk: Risk.Safe));
+            null, risk: Risk.Low));
         changes.Add(Make("fortnite.grass-off", "Grass off", "Hides grass.",
             "None for competitive play.", ProfileSet.Competitive | ProfileSet.Extreme,
             [IniTarget.Fixed(Game, "bShowGrass", "False")],
-            null, risk: Risk.Safe));
+            null, risk: Risk.Low));
         changes.Add(Make("fortnite.nanite-off", "Nanite off",
             "Turns off Nanite virtualized geometry (DirectX 12 modes).",
             "Lower geometric detail in DirectX 12 modes.", ProfileSet.Competitive | ProfileSet.Extreme,
             [IniTarget.Fixed(Game, "bUseNanite", "False")],
-            null, risk: Risk.Safe));
+            null, risk: Risk.Low));
         changes.Add(Make("fortnite.ray-tracing-off", "Ray tracing off",
             "Turns off hardware ray tracing (DirectX 12 modes).",
             "No ray-traced reflections or lighting.", ProfileSet.Competitive | ProfileSet.Extreme,
             [IniTarget.Fixed(Game, "bRayTracing", "False")],
-            null, risk: Risk.Safe));
+            null, risk: Risk.Low));
         changes.Add(Make("fortnite.fullscreen-exclusive", "Window mode: fullscreen",
             "Exclusive fullscreen instead of windowed fullscreen.",
             "Slower Alt-Tab; may change the display mode when the game starts. Benchmark against windowed fullscreen.", Custom,
             [IniTarget.Fixed(Game, "PreferredFullscreenMode", "0"),
              IniTarget.Fixed(Game, "LastConfirmedFullscreenMode", "0")],
-            r => r.FullscreenMode is null ? null : r.FullscreenMode == "Fullscreen", risk: Risk.ExpertGated));
+            r => r.FullscreenMode is null ? null : r.FullscreenMode == "Fullscreen", risk: Risk.High));
 
         // Render-scale mode: reduce only the 3D work (the HUD renders at output
         // resolution). Mutually exclusive group.

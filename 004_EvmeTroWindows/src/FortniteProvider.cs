@@ -124,9 +124,9 @@ public sealed class FortniteProvider : IGameProvider
         Task.FromResult<IReadOnlyList<Capability>>(
         [
             new("Fortnite", "Rendering, resolution, quality, FPS cap, sync and latency",
-                Support.Manual, Inspect().SchemaStatus,
+                Support.ManualSetup, Inspect().SchemaStatus,
                 RenderingGuide),
-            new("Fortnite", "Anti-cheat compatibility", Support.Guarded,
+            new("Fortnite", "Anti-cheat compatibility", Support.Untested,
                 "External ETW and supported settings only. No injection or protected-file writes. "
                 + "Compatibility is not guaranteed.",
                 "https://github.com/GameTechDev/PresentMon"),

@@ -19,7 +19,7 @@ public sealed class FortniteSettingChange(ChangeDescriptor descriptor, IReadOnly
     /// new FortniteFile, so the path and running check are looked up again.
     /// </summary>
     FortniteFile File => file ?? FortniteFile.Installed;
-    FortniteSchemaStore Schema => schema ?? FortniteSchemaStore.Installed;
+    internal FortniteSchemaStore Schema => schema ?? FortniteSchemaStore.Installed;
     public ChangeDescriptor Descriptor { get; } = descriptor;
     public IReadOnlyList<IniTarget> Targets { get; } = targets;
     public bool? VerifyLaunch(FortniteLaunchReport report) => verify?.Invoke(report);

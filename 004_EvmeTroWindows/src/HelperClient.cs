@@ -84,7 +84,7 @@ public sealed class HelperClient : IAsyncDisposable
                 throw new UnauthorizedAccessException("Administrator helper authentication failed.");
 
             // The secret is sent only after the process id check passes.
-            await HelperFrames.WriteJsonAsync(pipe, new HelperRequest("hello", null, null, null, 0, 0, 0, Secret: secret), token).ConfigureAwait(false);
+            await HelperFrames.WriteJsonAsync(pipe, new HelperRequest("hello", null, null, null, 0, 0, 0, Nonce: secret), token).ConfigureAwait(false);
             var answer = await HelperFrames.ReadJsonAsync<HelperResponse>(pipe, token).ConfigureAwait(false);
             if (answer is null || !answer.Ok)
                 throw new UnauthorizedAccessException("Administrator helper rejected the session: " + (answer?.Error ?? "no response"));
@@ -127,7 +127,7 @@ public sealed class HelperClient : IAsyncDisposable
         finally { _gate.Release(); }
     }
 
-    public Task<HelperResponse> SendAsync(HelperRequest request, CancellationToken token) => Exclusive(async pipe =>
+    public Task<HelperResponse> SendAsync(HelperRequest request, CancellationToken token = default) => Exclusive(async pipe =>
     {
         // The current lease replaces whatever lease the caller put on the request.
         await HelperFrames.WriteJsonAsync(pipe, request with { LicenseLease = LicenseSession.Current.Lease }, token).ConfigureAwait(false);

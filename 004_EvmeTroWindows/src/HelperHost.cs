@@ -45,7 +45,7 @@ public static class HelperHost
                 await HelperFrames.WriteJsonAsync(pipe, new HelperResponse(false, "Authentication failed."), lifetime.Token);
                 return 6;
             }
-            await HelperFrames.WriteJsonAsync(pipe, new HelperResponse(true, Message: "EvmeTro administrator helper ready."), lifetime.Token);
+            await HelperFrames.WriteJsonAsync(pipe, new HelperResponse(true, Detail: "EvmeTro administrator helper ready."), lifetime.Token);
             try { await ServeAsync(pipe, Privileged(TweakCatalog.Create()), lifetime.Token); }
             catch (OperationCanceledException) { } catch (IOException) { }
             return 0;
@@ -96,16 +96,16 @@ public static class HelperHost
             {
                 if (!request.ClockRiskAccepted) throw new InvalidOperationException("Manual clock trials require explicit risk acceptance in EvmeTro.");
                 clocks.Start(request.ClockVendor!, request.ClockDevice ?? "", request.ClockExpected!, request.ClockTarget!, request.Duration, licensedClock.Token);
-                response = new(true, Message: "Manual clock trial requested. It always restores the original setting.");
+                response = new(true, Detail: "Manual clock trial requested. It always restores the original setting.");
             }
             else if (request.Operation == "clock-keep")
             {
                 if (!request.ClockRiskAccepted) throw new InvalidOperationException("Keeping a manual clock for this app session requires explicit risk acceptance in EvmeTro.");
                 clocks.KeepAfterTrial(licensedClock.Token);
-                response = new(true, Message: "The passed trial clock is active for this app session and will be monitored and restored when stopped or when EvmeTro closes.");
+                response = new(true, Detail: "The passed trial clock is active for this app session and will be monitored and restored when stopped or when EvmeTro closes.");
             }
             else if (request.Operation == "clock-status")
-                response = new(true, Message: JsonSerializer.Serialize(clocks.Status, LocalJson.Options));
+                response = new(true, Detail: JsonSerializer.Serialize(clocks.Status, LocalJson.Options));
             else if (request.Operation == "clock-stop")
             { await clocks.StopAsync(); response = new(true); }
             else if (request.Operation == "clock-recover")
@@ -139,13 +139,13 @@ public static class HelperHost
         {
             case "watch-session":
                 SessionWatch.StartWatchdog();
-                return new(true, Message: "Elevated session watchdog started.");
+                return new(true, Detail: "Elevated session watchdog started.");
             case "purge-standby":
                 Native.PurgeStandbyList();
-                return new(true, Message: "Standby memory list purged.");
+                return new(true, Detail: "Standby memory list purged.");
             case "restore-point":
-                return new(true, Message: RestorePoint.Create("EvmeTro: before first optimization"));
-            case "ping": return new(true, Message: "ready");
+                return new(true, Detail: RestorePoint.Create("EvmeTro: before first optimization"));
+            case "ping": return new(true, Detail: "ready");
             case "write":
                 if (request.ChangeId is null || !catalog.TryGetValue(request.ChangeId, out var change))
                     return new(false, "Only catalog administrator operations are accepted.");

@@ -16,12 +16,12 @@ public class ItemTweak(ChangeDescriptor descriptor, IReadOnlyList<SettingItem> i
     /// <summary>Requires Windows 11 and then uses the check callback, or reports support when none is given.</summary>
     /// <param name="token">Cancellation token accepted for the protocol.</param>
     /// <returns>The support level and explanation.</returns>
-    public virtual Task<(Support Level, string Message)> CheckAsync(CancellationToken token)
+    public virtual Task<(Support Status, string Reason)> CheckAsync(CancellationToken token)
     {
         // Build 22000 is the minimum; below it the check callback never runs. With no callback the
         // change reports Supported.
         return Task.FromResult(OperatingSystem.IsWindowsVersionAtLeast(10, 0, 22000, 0)
-            ? check?.Invoke() ?? (Support.Supported, "Available on this Windows build.") : (Support.Unavailable, "Windows 11 required."));
+            ? check?.Invoke() ?? (Support.Supported, "Available on this Windows build.") : (Support.Unsupported, "Windows 11 required."));
     }
 
     /// <summary>Reads every part in item order.</summary>

@@ -78,7 +78,7 @@ public sealed class ServiceTweak(ChangeDescriptor descriptor, string service) : 
     /// <summary>Reports unavailable when Windows does not define the service or other running services depend on it.</summary>
     /// <param name="token">Cancellation token accepted for the protocol.</param>
     /// <returns>The support result rendered by existing cards and preview.</returns>
-    public Task<(Support Level, string Message)> CheckAsync(CancellationToken token)
+    public Task<(Support Status, string Reason)> CheckAsync(CancellationToken token)
     {
         try
         {
@@ -89,14 +89,14 @@ public sealed class ServiceTweak(ChangeDescriptor descriptor, string service) : 
                 // one exists.
                 Native.EnumDependentServicesW(h, 1, IntPtr.Zero, 0, out int need, out _);
                 return Task.FromResult(need > 0
-                    ? (Support.Unavailable, "Other running services depend on this service. It is left running.")
+                    ? (Support.Unsupported, "Other running services depend on this service. It is left running.")
                     : (Support.Supported, "Stopped and set to Disabled for the session; the original startup type and state come back when the session ends."));
             }
             finally { Native.CloseServiceHandle(h); }
         }
         catch (Win32Exception e) when (e.NativeErrorCode == ServiceDoesNotExist)
         {
-            return Task.FromResult((Support.Unavailable, "This service is not installed."));
+            return Task.FromResult((Support.Unsupported, "This service is not installed."));
         }
     }
 

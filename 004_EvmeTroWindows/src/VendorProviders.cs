@@ -14,14 +14,14 @@ public abstract class VendorProvider(string vendor, string match, string docs) :
         // With no matching adapter a single Unknown entry is returned, so callers always get at
         // least one capability per vendor.
         if (adapters.Length is 0) return [
-            new(vendor, "GPU integration", Support.Unknown,
+            new(vendor, "GPU integration", Support.Untested,
                 "No matching adapter detected. CPU vendor is checked separately.", docs)
         ];
         // Each matching adapter yields two entries, so two adapters give four capabilities.
         return adapters.SelectMany(a => new[] {
-            new Capability(vendor, a.Name + ": driver settings", Support.ManualOnly,
+            new Capability(vendor, a.Name + ": driver settings", Support.ManualSetup,
                 "Use the vendor control panel per-game profile. Automated integration is not validated or shipped.", docs),
-            new Capability(vendor, a.Name + ": hardware tuning", Support.Disabled,
+            new Capability(vendor, a.Name + ": hardware tuning", Support.Unsupported,
                 "Disabled: requires exact-device support, licensed interface, bounds, telemetry, stability testing and rollback validation.", docs)
         }).ToArray();
     }

@@ -7,6 +7,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using EvmeTro.Core;
 using EvmeTro.Windows;
+using EvmeTro.Recovery;
 
 const int IdYes = 6;
 const int IdNo = 7;
@@ -144,7 +145,7 @@ else if (args.Contains("--restore-session"))
 else if (args.Length >= 2 && args[0] == "--undo" && Guid.TryParse(args[1], out var entry))
 {
     if (await requestAdministratorAsync(false, entry) is { } code) return code;
-    await engine.RestoreAsync(entry: entry);
+    await engine.RestoreAsync(entryId: entry);
 }
 else if (args.Length >= 3 && args[0] == "--resolve" && Guid.TryParse(args[1], out var conflict) && args[2] is "keep" or "restore")
 {
@@ -158,7 +159,7 @@ else if (args.Length != 0 && !args.Contains("--list"))
 var entries = engine.Entries();
 foreach (var entry in entries) Console.WriteLine($"{entry.Id}  {entry.ChangeId}  {entry.Status}  {entry.Error}");
 Console.WriteLine("Journal: " + AppPaths.Journal);
-var outstanding = entries.Where(e => e.Status is EntryStatus.Restoring or EntryStatus.ManualNeeded or EntryStatus.Failed).ToArray();
+var outstanding = entries.Where(e => e.Status is EntryStatus.Prepared or EntryStatus.Conflict or EntryStatus.RollbackFailed).ToArray();
 if (interactive && outstanding.Length != 0)
 {
     var keepOrRestore = Dialog.MessageBox(
@@ -170,7 +171,7 @@ if (interactive && outstanding.Length != 0)
     {
         foreach (var item in outstanding) await engine.ResolveAsync(item.Id, keepOrRestore == IdYes);
         // Re-read after resolving, because ResolveAsync may leave entries outstanding.
-        outstanding = engine.Entries().Where(static e => e.Status is EntryStatus.Restoring or EntryStatus.ManualNeeded or EntryStatus.Failed).ToArray();
+        outstanding = engine.Entries().Where(static e => e.Status is EntryStatus.Prepared or EntryStatus.Conflict or EntryStatus.RollbackFailed).ToArray();
     }
 }
 if (interactive) Dialog.MessageBox(0,

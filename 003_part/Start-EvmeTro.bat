@@ -1,0 +1,1 @@
+@"%~dp0EvmeTro.Launcher.exe"

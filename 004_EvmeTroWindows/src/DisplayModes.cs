@@ -13,10 +13,12 @@ public static class DisplayModes
     public static string? Primary()
     {
         if (!OperatingSystem.IsWindows()) return null;
-        var device = new DisplayDevice { Size = Marshal.SizeOf<DisplayDevice>() };
-        for (uint i = 0; EnumDisplayDevicesW(null, i, ref device, 0); i++, device = new DisplayDevice { Size = Marshal.SizeOf<DisplayDevice>() })
+        for (uint i = 0; ; i++)
+        {
+            var device = new DisplayDevice { Size = Marshal.SizeOf<DisplayDevice>() };
+            if (!EnumDisplayDevicesW(null, i, ref device, 0)) return null;
             if ((device.StateFlags & PrimaryDevice) != 0) return device.DeviceName;
-        return null;
+        }
     }
 
     static DevMode Current(string name)

@@ -77,7 +77,7 @@ public sealed class ChangeRow : INotifyPropertyChanged
     public string Change => Plan switch
     {
         null => "Checking…",
-        { Support: Support.Allowed } p => p.Before == p.After ? $"Already {Proposed}" : $"{Now}  →  {Proposed}",
+        { Support: Support.Supported } p => p.Before == p.After ? $"Already {Proposed}" : $"{Now}  →  {Proposed}",
         var p => p.Reason,
     };
 
@@ -129,9 +129,9 @@ public sealed class ChangeRow : INotifyPropertyChanged
                     => "Changed back by Windows or an app",
                 EntryStatus.Applied => (open.Temporary ? "Applied · session" : "Applied")
                                        + (_descriptor.RestartRequired ? " · restart" : ""),
-                EntryStatus.Changed => "Changed later · review",
-                EntryStatus.Failed => "Restore failed · review",
-                EntryStatus.PartiallyApplied => "Interrupted · review",
+                EntryStatus.Conflict => "Changed later · review",
+                EntryStatus.RollbackFailed => "Restore failed · review",
+                EntryStatus.Prepared => "Interrupted · review",
                 _ => null,
             };
             if (status is not null)
@@ -144,9 +144,9 @@ public sealed class ChangeRow : INotifyPropertyChanged
         Status = Plan switch
         {
             null => "Checking",
-            { Support: Support.Allowed } => Plan.Before == Plan.After ? "Already set" : "Ready",
-            { Support: Support.Manual } => "Manual",
-            { Support: Support.Gated } => "Untested",
+            { Support: Support.Supported } => Plan.Before == Plan.After ? "Already set" : "Ready",
+            { Support: Support.ManualSetup } => "Manual",
+            { Support: Support.Untested } => "Untested",
             _ => "Not on this PC",
         };
     }
@@ -168,22 +168,22 @@ public sealed class JournalRow
     {
         EntryStatus.Applied => "Applied",
         EntryStatus.Restored => "Restored",
-        EntryStatus.AcceptedCurrent => "Kept current value",
-        EntryStatus.Changed => "Changed later",
-        EntryStatus.Failed => "Restore failed",
-        EntryStatus.PartiallyApplied => "Interrupted",
+        EntryStatus.KeptCurrent => "Kept current value",
+        EntryStatus.Conflict => "Changed later",
+        EntryStatus.RollbackFailed => "Restore failed",
+        EntryStatus.Prepared => "Interrupted",
         _ => Entry.Status.ToString(),
     };
     public Brush StateBrush => Entry.Status switch
     {
         EntryStatus.Applied => Palette.Blue,
-        EntryStatus.Restored or EntryStatus.AcceptedCurrent => Palette.Green,
+        EntryStatus.Restored or EntryStatus.KeptCurrent => Palette.Green,
         _ => Palette.Red,
     };
     public Brush StateBackground => Entry.Status switch
     {
         EntryStatus.Applied => Palette.BlueBg,
-        EntryStatus.Restored or EntryStatus.AcceptedCurrent => Palette.GreenBg,
+        EntryStatus.Restored or EntryStatus.KeptCurrent => Palette.GreenBg,
         _ => Palette.RedBg,
     };
     public string ScopeText => Entry.Temporary ? "Session" : "Stays";
@@ -200,5 +200,5 @@ public sealed class JournalRow
     /// <summary>
     /// These three statuses match the "review" rows that need a user choice.
     /// </summary>
-    public bool NeedsDecision => Entry.Status is EntryStatus.PartiallyApplied or EntryStatus.Changed or EntryStatus.Failed;
+    public bool NeedsDecision => Entry.Status is EntryStatus.Prepared or EntryStatus.Conflict or EntryStatus.RollbackFailed;
 }

@@ -23,8 +23,8 @@ public partial class MainWindow : Window
         if (set != ProfileSet.None)
             foreach (var row in _rows)
                 row.Include = InProfile(row, set);
-        PurgeBox.IsChecked = set is ProfileSet.Competitive or ProfileSet.Fortnite;
-        FortniteSessionBox.IsChecked = set == ProfileSet.Fortnite;
+        PurgeBox.IsChecked = set is ProfileSet.Competitive or ProfileSet.Extreme;
+        FortniteSessionBox.IsChecked = set == ProfileSet.Extreme;
         UpdateSummary();
     }
 
@@ -256,7 +256,7 @@ public partial class MainWindow : Window
     private async void EndSession(object s, RoutedEventArgs e) => await Run(async () =>
     {
         ExplainApproval(temporaryOnly: true);
-        await Task.Run(() => _engine.RestoreAsync(temporaryOnly: true, cancellation: _operation!.Token));
+        await Task.Run(() => _engine.RestoreAsync(temporaryOnly: true, token: _operation!.Token));
         SessionWatch.Disarm();
         await CheckAll();
         var stillOpen = _engine.Entries().Count(x => x.Open && x.Temporary);

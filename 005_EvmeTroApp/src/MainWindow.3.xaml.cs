@@ -128,12 +128,12 @@ public partial class MainWindow : Window
         // Entries are sorted so the same set of enabled changes always gives the same hash,
         // whatever order the engine lists them in. Only the first 12 hex characters (48 bits) are
         // kept as a short label.
-        var enabled = string.Join(";", _engine.Entries().Where(x => x.Status == EntryStatus.Enabled).Select(x => x.ChangeId + "=" + x.After.Data).Order());
+        var enabled = string.Join(";", _engine.Entries().Where(x => x.Status == EntryStatus.Applied).Select(x => x.ChangeId + "=" + x.After.Data).Order());
         var game = FortniteLog.Read(FortniteLog.LatestPath) is { } report ? FortniteVerifier.Summary(report) : "game settings not reported";
         return "EvmeTro " + Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(enabled)))[..12] + " | " + game;
     }
 
-    private BenchmarkRun CreateRun(string csv, string group, string scene, int warmup, string version, string settings, bool userConfirmedNative, string source, RunTelemetry telemetry, Guid? experiment)
+    private BenchmarkRun CreateRun(string csv, string group, string scene, int warmup, string version, string settings, bool userConfirmedNative, string source, RunTelemetry? telemetry = null, Guid? experiment = null)
     {
         var a = BenchmarkAnalyzer.Import(csv, userConfirmedNative, "FortniteClient-Win64-Shipping.exe");
         var inventory = _inventory?.Items.Where(x => x.Category == "Driver").Select(x => x.Name + "=" + x.Details) ?? [];
@@ -173,7 +173,7 @@ public partial class MainWindow : Window
         var experiment = _benchmarks.Current ?? throw new InvalidOperationException("Press Start measuring first.");
         // Runs are recorded only in the baseline phase and the phase where the optimized runs are
         // ready.
-        if (experiment.Phase != ExperimentPhase.Baseline && experiment.Phase != ExperimentPhase.OptimizedReady) throw new InvalidOperationException("This step doesn't record runs. Follow the steps on the Measure FPS page.");
+        if (experiment.Phase != ExperimentPhase.Baseline && experiment.Phase != ExperimentPhase.Optimized) throw new InvalidOperationException("This step doesn't record runs. Follow the steps on the Measure FPS page.");
         var group = experiment.Phase == ExperimentPhase.Baseline ? "Baseline" : "Optimized"; MessageBeep(0x40); // Asterisk (Information)
         var (csv, telemetry) = await CaptureAsync(experiment.Duration, experiment.Warmup, _operation!.Token);
         // Importing the CSV and hashing files run off the UI thread.

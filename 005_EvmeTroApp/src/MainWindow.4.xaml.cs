@@ -15,13 +15,13 @@ public partial class MainWindow
         if (ExperimentTitle is null) return;
         // Show the running experiment, or else the last completed one, so its result and step bar
         // stay visible after the experiment finishes.
-        var experiment = _benchmarks.Current ?? _benchmarks.Document.Experiments.LastOrDefault(x => x.Phase == ExperimentPhase.Completed);
+        var experiment = _benchmarks.Current ?? _benchmarks.Document.Experiments.LastOrDefault(x => x.Phase == ExperimentPhase.Complete);
         StartExperimentButton.Visibility = _benchmarks.Current is null ? Visibility.Visible : Visibility.Collapsed;
-        CaptureRunButton.Visibility = experiment?.Phase is ExperimentPhase.Baseline or ExperimentPhase.Candidate ? Visibility.Visible : Visibility.Collapsed;
-        ApplyContinueButton.Visibility = experiment?.Phase == ExperimentPhase.Selected ? Visibility.Visible : Visibility.Collapsed;
-        // Undo is offered only for a finished experiment whose verdict was Worse or NoBenefit;
-        // Improved, Mixed and NotComparable results hide it.
-        RevertExperimentButton.Visibility = experiment?.Phase == ExperimentPhase.Completed && experiment.Result is { Verdict: Verdict.Worse or Verdict.NoBenefit } ? Visibility.Visible : Visibility.Collapsed;
+        CaptureRunButton.Visibility = experiment?.Phase is ExperimentPhase.Baseline or ExperimentPhase.Optimized ? Visibility.Visible : Visibility.Collapsed;
+        ApplyContinueButton.Visibility = experiment?.Phase == ExperimentPhase.Applying ? Visibility.Visible : Visibility.Collapsed;
+        // Undo is offered only for a finished experiment whose verdict was Regression or
+        // NoMeasurableEffect; Improved, NotEnoughRuns and NotComparable results hide it.
+        RevertExperimentButton.Visibility = experiment?.Phase == ExperimentPhase.Complete && experiment.Result is { Verdict: Verdict.Regression or Verdict.NoMeasurableEffect } ? Visibility.Visible : Visibility.Collapsed;
         var external = experiment?.ExternalTuning;
         ApplyContinueButton.Content = external is null ? "Apply changes and continue" : "Continue on Overclock";
         RevertExperimentButton.Content = external is null ? "Undo these changes" : "Restore in vendor app";
@@ -32,9 +32,9 @@ public partial class MainWindow
         var index = experiment?.Phase switch
         {
             ExperimentPhase.Baseline => 0,
-            ExperimentPhase.Selected => 1,
-            ExperimentPhase.Candidate => 2,
-            ExperimentPhase.Completed => 3,
+            ExperimentPhase.Applying => 1,
+            ExperimentPhase.Optimized => 2,
+            ExperimentPhase.Complete => 3,
             _ => -1
         };
         for (var i = 0; i < buttons.Length; i++)
@@ -59,19 +59,28 @@ public partial class MainWindow
         (ExperimentTitle.Text, ExperimentText.Text) = experiment.Phase switch
         {
             ExperimentPhase.Baseline => ("Step 1 · Baseline runs", MeasurementInstructions("Baseline")),
-            ExperimentPhase.Selected => external is not null ? ("Step 2 · Tune in the vendor app",
+            ExperimentPhase.Applying => external is not null ? ("Step 2 · Tune in the vendor app",
                 $"Baseline done: {Average(runs, "Baseline")}. Open Overclock, tune and test in the vendor app, then record what changed and continue there.")
                 : ("Step 2 · Apply the changes",
                 $"Baseline done: {Average(runs, "Baseline")}. {Bottleneck(runs)}\nClose Fortnite, then press Apply changes and continue. Testing: {selected}."),
-            ExperimentPhase.Candidate => ("Step 3 · Optimized runs", MeasurementInstructions("Optimized")),
+            ExperimentPhase.Optimized => ("Step 3 · Optimized runs", MeasurementInstructions("Optimized")),
             _ => (
                 experiment.Result?.Headline ?? "Result",
                 $"{Explain(experiment.Result)} {Bottleneck(runs)}\nTested: {selected}." + (external is null
-                    ? (experiment.Result is { Verdict: Verdict.Worse } ? "\nThis made things worse on your PC. Press Undo these changes."
-                        : experiment.Result is { Verdict: Verdict.NoBenefit } ? "\nNo measurable benefit. You can undo it; changes tested on their own with no benefit are no longer preselected."
+                    ? (experiment.Result is { Verdict: Verdict.Regression } ? "\nThis made things worse on your PC. Press Undo these changes."
+                        : experiment.Result is { Verdict: Verdict.NoMeasurableEffect } ? "\nNo measurable benefit. You can undo it; changes tested on their own with no benefit are no longer preselected."
                         : "")
                     : $"\nExternal tuning must be restored in the vendor app if it does not help. FPS runs do not certify stability. Before: {external.BeforeNotes}\nAfter: {external.AfterNotes}"))
         };
+    }
+
+    /// <summary>The run steps of a capture phase, with the count recorded so far in that group.</summary>
+    private string MeasurementInstructions(string group)
+    {
+        if (_benchmarks.Current is not { } experiment) return "";
+        var recorded = _benchmarks.RunsOf(experiment).Count(r => r.Group == group);
+        return $"{recorded} of {experiment.Runs} {group.ToLowerInvariant()} runs recorded.\nStart Fortnite and go to the start of your scene ({experiment.Scene}). "
+            + $"Press Ctrl+Alt+F9 (or Capture run now): EvmeTro waits {experiment.Warmup} s, then captures {experiment.Duration} s. Play the same route each time and keep the game settings unchanged.";
     }
 
     private static string Average(IReadOnlyList<BenchmarkRun> runs, string group)
@@ -79,8 +88,8 @@ public partial class MainWindow
         var x = runs.Where(r => r.Group == group).ToArray();
         // The proxy note appears if even one run in the group is a presentation proxy, because the
         // average then mixes proxy data.
-        return x.Length == 0 ? "no runs" : $"{x.Average(r => r.Average):F0} FPS, 1% low {x.Average(r => r.Low):F0}" +
-            (x.All(r => !r.PresentationOnlyProxy) ? "" : " (presentation proxy)");
+        return x.Length == 0 ? "no runs" : $"{x.Average(r => r.Statistics.NativeFps ?? r.Statistics.PresentationFps):F0} FPS, 1% low {x.Average(r => r.Statistics.NativeOnePercentLow ?? r.Statistics.OnePercentLow):F0}" +
+            (x.All(r => r.Statistics.NativeFps is not null) ? "" : " (presentation proxy)");
     }
 
     private static string Bottleneck(IReadOnlyList<BenchmarkRun> runs)
@@ -98,15 +107,15 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// Mixed and NotComparable both show the comparison's reason. A null comparison or an unknown
+    /// NotEnoughRuns and NotComparable both show the comparison's reason. A null comparison or an unknown
     /// verdict gives an empty string.
     /// </summary>
     private static string Explain(Comparison? c) => c?.Verdict switch
     {
         Verdict.Improved => "A real improvement, bigger than the normal run-to-run wobble.",
-        Verdict.Worse => "Worse, beyond the normal run-to-run wobble.",
-        Verdict.NoBenefit => "No difference beyond the normal run-to-run wobble (the larger of 2% or three combined standard errors).",
-        _ => c is { Verdict: Verdict.Mixed or Verdict.NotComparable } ? "The runs couldn't be compared: " + c.Reason : ""
+        Verdict.Regression => "Worse, beyond the normal run-to-run wobble.",
+        Verdict.NoMeasurableEffect => "No difference beyond the normal run-to-run wobble (the larger of 2% or three combined standard errors).",
+        _ => c is { Verdict: Verdict.NotEnoughRuns or Verdict.NotComparable } ? "The runs couldn't be compared: " + c.Reason : ""
     };
 
     private void RefreshRuns()
@@ -114,7 +123,7 @@ public partial class MainWindow
         RunList.ItemsSource = _benchmarks.Document.Runs.OrderByDescending(r => r.At).ToArray();
         // Only completed experiments with measured results qualify, so a finished experiment
         // without valid numbers never fills the big result.
-        var complete = _benchmarks.Document.Experiments.LastOrDefault(x => x.Phase == ExperimentPhase.Completed && x.Result?.Measured == true);
+        var complete = _benchmarks.Document.Experiments.LastOrDefault(x => x.Phase == ExperimentPhase.Complete && x.Result?.Measured == true);
         var current = _benchmarks.Current;
         if (complete is not null && current is null)
         {
@@ -122,7 +131,7 @@ public partial class MainWindow
             // "-3" and zero shows "0".
             ResultBig.Text = $"{complete.Result!.FpsChange:+0;-0;0}% FPS";
             ResultBig.Foreground = complete.Result.Verdict == Verdict.Improved ? Palette.Green
-                : complete.Result.Verdict == Verdict.Worse ? Palette.Red : (Brush)FindResource("Text");
+                : complete.Result.Verdict == Verdict.Regression ? Palette.Red : (Brush)FindResource("Text");
             ResultSummary.Text = complete.Result.Headline + ". " + Explain(complete.Result);
         }
         else
@@ -201,9 +210,10 @@ public partial class MainWindow
         JournalList.ItemsSource = entries.OrderByDescending(x => x.CreatedAt)
             .Select(x => new JournalRow(x, _engine.Describe(x.ChangeId)?.Title ?? x.ChangeId)).ToArray();
         var applied = entries.Where(x => x.Open).Count();
-        // Waiting counts entries that are still in effect but unresolved; Applied, Unverified and
-        // ApplyUnknown all need a keep or undo choice.
-        var waiting = entries.Count(x => x.Status is EntryStatus.Applied or EntryStatus.Unverified or EntryStatus.ApplyUnknown);
+        // Waiting counts entries that are still in effect but unresolved; Applied, Conflict (not
+        // verified as what was written) and Prepared (apply outcome unknown) all need a keep or
+        // undo choice.
+        var waiting = entries.Count(x => x.Status is EntryStatus.Applied or EntryStatus.Conflict or EntryStatus.Prepared);
         // The undone-or-kept figure assumes every entry that is not open has been resolved.
         RecoveryStatus.Text = entries.Count == 0 ? "Nothing has been changed yet."
             : $"{applied} change(s) currently applied{(waiting > 0 ? $", {waiting} need your decision" : "")}. {entries.Count - applied} already undone or kept.";
@@ -259,8 +269,8 @@ public partial class MainWindow
     /// <summary>
     /// Session restore undoes only temporary changes; RestoreAll undoes every reversible change.
     /// </summary>
-    private async void RestoreSession(object sender, RoutedEventArgs e) => await Restore(true);
-    private async void RestoreAll(object sender, RoutedEventArgs e) => await Restore(false);
+    private async void RestoreSession(object sender, RoutedEventArgs e) => await RestoreChanges(true);
+    private async void RestoreAll(object sender, RoutedEventArgs e) => await RestoreChanges(false);
 
     private Task Restore(bool temporary) => Run(async () =>
     {

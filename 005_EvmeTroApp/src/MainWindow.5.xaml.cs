@@ -15,6 +15,12 @@ namespace EvmeTro.App;
 public partial class MainWindow
 {
     private const int WmHotkey = 0x0312;
+    /// <summary>Any id unique within this window; WndProc matches the hotkey message by it.</summary>
+    private const int HotkeyId = 0x4554;
+
+    [DllImport("dwmapi.dll")] private static extern int DwmSetWindowAttribute(nint hwnd, int attribute, ref int value, int size);
+    [DllImport("user32.dll")] private static extern bool RegisterHotKey(nint hwnd, int id, uint modifiers, uint key);
+    [DllImport("user32.dll")] private static extern bool MessageBeep(uint type);
 
     /// <summary>
     /// The array order sets the order the profiles are shown in, and Custom maps to ProfileSet.None
@@ -59,7 +65,7 @@ public partial class MainWindow
         // Only react while a benchmark run is in its baseline or treatment phase, so a stray press
         // of the global hotkey outside measurement is passed on instead of starting a capture.
         if (message == WmHotkey && wParam == HotkeyId
-            && _benchmarks.Current?.Phase is ExperimentPhase.Baseline or ExperimentPhase.Treatment)
+            && _benchmarks.Current?.Phase is ExperimentPhase.Baseline or ExperimentPhase.Optimized)
         {
             // Marking the message handled keeps the window procedure from processing the hotkey
             // press a second time.
@@ -69,7 +75,7 @@ public partial class MainWindow
         return 0;
     }
 
-    private void AddChip(string icon, string text)
+    private void Chip(string icon, string text)
     {
         StackPanel content = new() { Orientation = Orientation.Horizontal };
         content.Children.Add(new TextBlock { Text = icon, Style = (Style)FindResource("Icon"), Foreground = Palette.Yellow, Margin = new Thickness(0, 0, 8, 0) });

@@ -6,10 +6,12 @@ namespace EvmeTro.App;
 
 public partial class MainWindow : Window
 {
+    private async void ApplyContinue(object sender, RoutedEventArgs e) => await Run(ApplyExperimentChanges);
+
     private async Task ApplyExperimentChanges()
     {
         var experiment = _benchmarks.Current;
-        if (experiment is null || experiment.Phase != ExperimentPhase.BaselineComplete)
+        if (experiment is null || experiment.Phase != ExperimentPhase.Applying)
             throw new InvalidOperationException("Finish the baseline runs first.");
         if (experiment.ExternalTuning is not null)
         {
@@ -24,7 +26,7 @@ public partial class MainWindow : Window
         string[] ids = experiment.ChangeIds
             .Where(id => _rows.FirstOrDefault(r => r.Id == id)?.Actionable ?? false)
             .ToArray();
-        // A failed apply leaves the phase at BaselineComplete so the user can retry; with no
+        // A failed apply leaves the phase at Applying so the user can retry; with no
         // actionable ids the phase still advances.
         if (ids.Length != 0 && !await ApplyChanges(ids)) return;
         experiment.Phase = ExperimentPhase.Optimized;
@@ -79,18 +81,19 @@ public partial class MainWindow : Window
         if (_directClockRunning)
         {
             await _helper.SendAsync(new HelperRequest("clock-stop", null, null, null, 0, 0, 0, null, default, null, 0, 0, false, null), _operation.Token);
-            await RefreshDirectClockStatus();
+            await RefreshClockMonitorAsync();
         }
         var journal = ClockTrialManager.ReadJournal();
         // An unfinished clock trial journal is recovered before settings are restored.
-        if (journal is not null && journal.State != ClockTrialState.Completed)
+        if (journal is not null && journal.State != ClockTrialState.Restored)
             await _helper.SendAsync(new HelperRequest("clock-recover", null, null, null, 0, 0, 0, null, default, null, 0, 0, false, null), _operation.Token);
         ExplainApproval(temporary);
         await Task.Run(() => _engine.RestoreAsync(temporary, null, _operation.Token));
         SessionWatch.Disarm();
         await CheckAll();
-        // Applied, Conflict and Failed entries all count as unresolved after a restore.
-        int open = _engine.Entries().Count(x => x.Status is EntryStatus.Applied or EntryStatus.Conflict or EntryStatus.Failed);
+        // Applied, Conflict and RollbackFailed entries in the restored scope all count as
+        // unresolved after a restore; a session restore leaves lasting changes alone.
+        int open = _engine.Entries().Count(x => (!temporary || x.Temporary) && x.Status is EntryStatus.Applied or EntryStatus.Conflict or EntryStatus.RollbackFailed);
         if (open == 0)
             Notify(Kind.Success, temporary ? "Session changes undone." : "Everything is back to its original value.");
         else

@@ -26,6 +26,12 @@ public partial class MainWindow : Window
 	private readonly BenchmarkStore _benchmarks = new(Path.Combine(AppPaths.Data, "benchmarks.json"));
 	private int _profile = 1;
 	private readonly Guid _session = Guid.NewGuid();
+	private readonly List<ChangeRow> _rows;
+	private bool _busy, _checked;
+	private CancellationTokenSource? _operation;
+	private Inventory? _inventory;
+	private byte[]? _snapshot;
+	private Guid? _displayedTuningExperiment;
 	private async void StartTuningMeasurement(object sender, RoutedEventArgs e) => await Run(async () =>
 	{
 		GpuTuningRoute route = _tuningRoute ?? throw new InvalidOperationException("Select the GPU Fortnite uses first.");
@@ -114,14 +120,14 @@ public partial class MainWindow : Window
 		TuningBeforeNotes.IsReadOnly = experiment?.Open == true || _busy;
 		// The after-notes stay editable while idle and during the Apply phase only. In the capture
 		// phases they are frozen so the recorded change matches the runs.
-		TuningAfterNotes.IsReadOnly = _busy || experiment?.Open == true && experiment.Phase != ExperimentPhase.Apply;
+		TuningAfterNotes.IsReadOnly = _busy || experiment?.Open == true && experiment.Phase != ExperimentPhase.Applying;
 		StartTuningMeasurementButton.Visibility = experiment?.Open != true ? Visibility.Visible : Visibility.Collapsed;
 		StartTuningMeasurementButton.IsEnabled = !_busy && !_directClockRunning && _benchmarks.Current is null && hasRoute;
 		bool capture = experiment?.Open == true && experiment.Phase is ExperimentPhase.Baseline or ExperimentPhase.Optimized;
 		TuningImportButton.Visibility = TuningCancelCaptureButton.Visibility = TuningCaptureButton.Visibility =
 			capture ? Visibility.Visible : Visibility.Collapsed;
 		TuningImportButton.IsEnabled = TuningCaptureButton.IsEnabled = !_busy;
-		ContinueTuningMeasurementButton.Visibility = experiment?.Open == true && experiment.Phase == ExperimentPhase.Apply
+		ContinueTuningMeasurementButton.Visibility = experiment?.Open == true && experiment.Phase == ExperimentPhase.Applying
 			? Visibility.Visible : Visibility.Collapsed;
 		ContinueTuningMeasurementButton.IsEnabled = !_busy;
 		StopTuningMeasurementButton.Visibility = experiment?.Open == true ? Visibility.Visible : Visibility.Collapsed;
@@ -140,7 +146,7 @@ public partial class MainWindow : Window
 			TuningProgressTitle.Text = experiment.Phase switch
 			{
 				ExperimentPhase.Baseline => "1 · Baseline — before tuning",
-				ExperimentPhase.Apply => "2 · Tune and test in your vendor app",
+				ExperimentPhase.Applying => "2 · Tune and test in your vendor app",
 				ExperimentPhase.Optimized => "3 · Capture your tuned runs",
 				ExperimentPhase.Complete => experiment.Result?.Headline ?? "Measurement complete",
 				_ => "Measurement stopped"
@@ -151,8 +157,8 @@ public partial class MainWindow : Window
 			TuningProgressText.Text = tuning.DeviceName + ". " + experiment.Phase switch
 			{
 				ExperimentPhase.Baseline or ExperimentPhase.Optimized => $"{recorded} of {experiment.Runs} runs recorded. Scene: {experiment.Scene}. Ctrl+Alt+F9: {experiment.Warmup} s warmup, {experiment.Duration} s capture. Keep game settings unchanged.",
-				ExperimentPhase.Apply => "Baseline complete. Close Fortnite, open your vendor app, tune and test, then record your change above and continue.",
-				ExperimentPhase.Complete => $"{experiment.Result?.Reason} " + (experiment.Result?.Verdict == Verdict.PotentialImprovement ? "Observed improvement; repeat to confirm. FPS measurements do not certify stability." : "Restore your saved settings in the vendor app if tuning did not help. EvmeTro cannot undo external tuning."),
+				ExperimentPhase.Applying => "Baseline complete. Close Fortnite, open your vendor app, tune and test, then record your change above and continue.",
+				ExperimentPhase.Complete => $"{experiment.Result?.Reason} " + (experiment.Result?.Verdict == Verdict.Improved ? "Observed improvement; repeat to confirm. FPS measurements do not certify stability." : "Restore your saved settings in the vendor app if tuning did not help. EvmeTro cannot undo external tuning."),
 				_ => "Saved runs remain in history. Stopping measurement does not restore external GPU tuning; restore it in the vendor app."
 			};
 		}
@@ -200,10 +206,13 @@ public partial class MainWindow : Window
 		// Checking this card raises ProfileChecked, which sets _profile and applies the
 		// Competitive profile as the default.
 		ProfileCompetitive.IsChecked = true;
-		ExeLocation game = FortniteProvider.Inspect();
+		GameInstallation game = FortniteProvider.Inspect();
 		FortniteDetails.Text = "Version " + game.Version + "\nSettings file: " + game.ConfigPath;
 		Loaded += async (_, _) => await Run(async () =>
         {
+			// The launcher holds its lease in its own process, so the window refreshes its own
+			// once here, alongside the first checks, instead of waiting for the first timer tick.
+			Task<bool> license = LicenseSession.Current.RefreshAsync();
             await LoadInventory();
             RefreshRuns();
 			if (!App.UiPreview)
@@ -212,6 +221,7 @@ public partial class MainWindow : Window
             // _checked only changes the wording of the busy notice once the first checks have
             // finished.
             _checked = true;
+			if (!await license) ShowError(LicenseSession.Current.LastError);
             Log("Ready. Local data: " + AppPaths.Data + ".");
         });
 		_licenseTimer.Tick += async (_, _) =>
@@ -253,7 +263,7 @@ public partial class MainWindow : Window
 			Log("Ctrl+Alt+F9 is used by another program; use Capture run now instead.");
         // The hook is added even when registration fails, so the window still gets its messages.
         // The hotkey just never arrives in that case.
-        HwndSource.FromHwnd(handle)?.AddHook(HotKey);
+        HwndSource.FromHwnd(handle)?.AddHook(WndProc);
 	}
 	/// <summary>Shows only the focused page.</summary>
 	private void Navigate(object sender, RoutedEventArgs e)

@@ -62,7 +62,7 @@ public partial class MainWindow
 
     private nint WndProc(nint hwnd, int message, nint wParam, nint lParam, ref bool handled)
     {
-        // Only react while a benchmark run is in its baseline or treatment phase, so a stray press
+        // Only react while a benchmark run is in its baseline or optimized phase, so a stray press
         // of the global hotkey outside measurement is passed on instead of starting a capture.
         if (message == WmHotkey && wParam == HotkeyId
             && _benchmarks.Current?.Phase is ExperimentPhase.Baseline or ExperimentPhase.Optimized)

@@ -41,8 +41,10 @@ public sealed class HelperClient : IAsyncDisposable
         // Drops any dead pipe or exited process, so a stale connection is never reused.
         Reset();
         if (!File.Exists(HelperPath)) throw new FileNotFoundException("The EvmeTro administrator helper is missing. Repair the installation.", HelperPath);
-        // Verify the helper's signature, pinned to the release certificate,
-        // before the elevated process starts.
+        // Before the elevated process starts, the signed release manifest pins the helper's hash
+        // and keeps the file locked against replacement; when a release certificate is pinned,
+        // the helper's signature is verified against it too.
+        ReleaseIntegrity.Require();
         if (ReleaseCertificateThumbprint.Length > 0)
             SignatureTrust.Verify(HelperPath, ReleaseCertificateThumbprint);
 

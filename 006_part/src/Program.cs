@@ -109,11 +109,12 @@ if (args.Contains("--watch-session"))
         {
             // The elevated child gets only the session-restore flags, so the clock and
             // verification steps in this branch are not repeated there; if approval is declined,
-            // restore runs unelevated for whatever this process can still write.
+            // restore runs unelevated for whatever this process can still write. A failed child's
+            // exit code is returned before Disarm, so the marker stays for the next orphan recovery.
             if (!Elevation.IsElevated && engine.RestoreNeedsAdministrator(true))
             {
                 var declined = false;
-                try { await Elevation.RelaunchElevatedAsync(["--restore-session", "--no-elevate"]); }
+                try { if (await Elevation.RelaunchElevatedAsync(["--restore-session", "--no-elevate"]) is not (0 or 3) and var failed) return failed; }
                 catch (ElevationDeclinedException) { declined = true; }
                 if (declined) await engine.RestoreAsync(true);
                 break;
@@ -130,11 +131,16 @@ string? onConflict = args.SkipWhile(a => a != "--on-conflict").Skip(1).FirstOrDe
 if (onConflict is not (null or "keep" or "restore")) { Console.Error.WriteLine("--on-conflict must be keep or restore."); return 2; }
 if (args.Contains("--restore-all"))
 {
-    if (await requestAdministratorAsync(false) is { } code) return code;
-    if (onConflict is null) await engine.RestoreAsync();
-    else await engine.RestoreAllResolvingAsync(onConflict == "keep");
-    SessionWatch.Disarm();
-    if (args.Contains("--uninstall")) PowerPlanTweak.DeletePlan();
+    // After an elevated child has restored, interactive mode goes on to the dialogs below, which
+    // read the journal the child left.
+    if (await requestAdministratorAsync(false) is { } code) { if (!interactive || code is not (0 or 3)) return code; }
+    else
+    {
+        if (onConflict is null) await engine.RestoreAsync();
+        else await engine.RestoreAllResolvingAsync(onConflict == "keep");
+        SessionWatch.Disarm();
+        if (args.Contains("--uninstall")) PowerPlanTweak.DeletePlan();
+    }
 }
 else if (args.Contains("--restore-session"))
 {

@@ -155,9 +155,11 @@ public partial class MainWindow : Window
         var needsAdmin = plans.Any(p => p.Descriptor.Administrator);
         var fortnite = plans.Where(p => p.Descriptor.Category == "Fortnite").ToArray();
         var windows = plans.Except(fortnite).ToArray();
+        // Only session-capable Windows changes undo themselves after the game.
+        var windowsSession = session && windows.Any(p => p.Descriptor.SessionCapable);
         var details = string.Join("\n", plans.Select(p => $"•  {p.Title}{(p.Descriptor.RestartRequired ? "  (after you restart)" : "")}"))
                       + "\n\n"
-                      + (windows.Length == 0 ? "" : session ? "Windows changes undo themselves 2 minutes after you close Fortnite. " : "Windows changes stay until you undo them. ")
+                      + (windows.Length == 0 ? "" : windowsSession ? "Windows changes undo themselves 2 minutes after you close Fortnite. " : "Windows changes stay until you undo them. ")
                       + (fortnite.Length == 0 ? "" : fortniteSession ? "Fortnite settings undo themselves too. " : "Fortnite settings stay until you undo them; a copy of your settings file is saved first. ")
                       + (needsAdmin && !Elevation.IsElevated ? "\nWindows will ask once for permission (UAC)." : "");
         if (YayDialog.Show(this, $"Apply {plans.Length} change{(plans.Length == 1 ? "" : "s")}?", details, "Optimize", "Cancel") != 0) return false;
@@ -170,7 +172,7 @@ public partial class MainWindow : Window
 
         // Arm the session watcher *before* touching anything, so a crash or power loss
         // mid-apply is still undone when Fortnite closes.
-        if (session && windows.Any(p => p.Descriptor.SessionCapable) || fortniteSession && fortnite.Length > 0)
+        if (windowsSession || fortniteSession && fortnite.Length > 0)
             await ArmSession(token);
 
         var results = new List<string>();
@@ -190,7 +192,7 @@ public partial class MainWindow : Window
         }
         Notify(Kind.Success, $"Done: {plans.Length} change{(plans.Length == 1 ? "" : "s")} applied and verified."
                              + (gameRunning ? " Restart Fortnite for the game to pick up every change." : " Launch Fortnite and enjoy.")
-                             + (session || fortniteSession ? " They undo themselves 2 minutes after you close the game." : "")
+                             + (windowsSession || fortniteSession && fortnite.Length > 0 ? " They undo themselves 2 minutes after you close the game." : "")
                              + " Use Measure FPS to see the real difference.");
         return true;
     }

@@ -251,11 +251,11 @@ public partial class MainWindow : Window
 		int dark = 1;
 		int border = 0x100C0B;
 		int text = 0xF8F4F3;
-		// DWM attributes for the title bar: 20 turns on dark mode, 35 sets the border colour and
+		// DWM attributes for the title bar: 20 turns on dark mode, 34 sets the border colour and
 		// 36 the caption text colour. The colours are COLORREF values, laid out as 0x00BBGGRR, so
 		// they read in reverse of HTML hex.
 		DwmSetWindowAttribute(handle, 20, ref dark, sizeof(int));
-		DwmSetWindowAttribute(handle, 35, ref border, sizeof(int));
+		DwmSetWindowAttribute(handle, 34, ref border, sizeof(int));
 		DwmSetWindowAttribute(handle, 36, ref text, sizeof(int));
         if (App.UiPreview) return;
 		// MOD_NOREPEAT | MOD_CONTROL | MOD_ALT with VK_F9.

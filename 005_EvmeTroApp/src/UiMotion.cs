@@ -143,11 +143,13 @@ public static class UiMotion
         check.Loaded -= SwitchLoaded;
         check.Checked -= SwitchToggled;
         check.Unchecked -= SwitchToggled;
+        check.Indeterminate -= SwitchToggled;
         if (!(bool)args.NewValue) return;
 
         check.Loaded += SwitchLoaded;
         check.Checked += SwitchToggled;
         check.Unchecked += SwitchToggled;
+        check.Indeterminate += SwitchToggled;
     }
 
     private static void SwitchLoaded(object sender, RoutedEventArgs args)

@@ -47,9 +47,13 @@ if (args.Contains("--restore-clock") || (args.Contains("--restore-all") && Clock
     if (!Elevation.IsElevated)
     {
         if (noElevate) throw new UnauthorizedAccessException("Clock recovery requires administrator approval.");
-        return await Elevation.RelaunchElevatedAsync([.. args, "--no-elevate"]);
+        var clockCode = await Elevation.RelaunchElevatedAsync([.. args, "--no-elevate"]);
+        // The elevated child also ran the rest of --restore-all, so interactive mode only goes on
+        // to list and ask below.
+        if (!interactive || clockCode is not (0 or 3)) return clockCode;
+        args = [];
     }
-    ClockTrialManager.Recover(); Console.WriteLine("GPU clock recovery checked. No overclock was applied."); if (args.Contains("--restore-clock")) return 0;
+    else { ClockTrialManager.Recover(); Console.WriteLine("GPU clock recovery checked. No overclock was applied."); if (args.Contains("--restore-clock")) return 0; }
 }
 if (args.Contains("--recover-startup"))
 {

@@ -243,9 +243,12 @@ public partial class MainWindow : Window
             Notify(Kind.Warning, "Some changes from an interrupted session are still applied. Press End session now to undo them.");
             return;
         }
-        await Task.Run(() => _engine.RestoreAsync(temporaryOnly: true));
+        var stillOpen = (await Task.Run(() => _engine.RestoreAsync(temporaryOnly: true))).Count(x => x.Open && x.Temporary);
         SessionWatch.Disarm();
-        Notify(Kind.Success, "Undid the changes from a session that was interrupted (crash or power loss).");
+        if (stillOpen == 0)
+            Notify(Kind.Success, "Undid the changes from a session that was interrupted (crash or power loss).");
+        else
+            Notify(Kind.Warning, $"Undid a session that was interrupted (crash or power loss), but {stillOpen} setting(s) were changed by something else meanwhile. Decide what to keep in Undo & restore.");
     }
 
     private void ExplainApproval(bool temporaryOnly)

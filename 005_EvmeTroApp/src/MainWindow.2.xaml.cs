@@ -157,6 +157,7 @@ public partial class MainWindow : Window
         var windows = plans.Except(fortnite).ToArray();
         // Only session-capable Windows changes undo themselves after the game.
         var windowsSession = session && windows.Any(p => p.Descriptor.SessionCapable);
+        var undoAfterGame = windowsSession || fortniteSession && fortnite.Length > 0;
         var details = string.Join("\n", plans.Select(p => $"•  {p.Title}{(p.Descriptor.RestartRequired ? "  (after you restart)" : "")}"))
                       + "\n\n"
                       + (windows.Length == 0 ? "" : windowsSession ? "Windows changes undo themselves 2 minutes after you close Fortnite. " : "Windows changes stay until you undo them. ")
@@ -172,7 +173,7 @@ public partial class MainWindow : Window
 
         // Arm the session watcher *before* touching anything, so a crash or power loss
         // mid-apply is still undone when Fortnite closes.
-        if (windowsSession || fortniteSession && fortnite.Length > 0)
+        if (undoAfterGame)
             await ArmSession(token);
 
         var results = new List<string>();
@@ -192,7 +193,7 @@ public partial class MainWindow : Window
         }
         Notify(Kind.Success, $"Done: {plans.Length} change{(plans.Length == 1 ? "" : "s")} applied and verified."
                              + (gameRunning ? " Restart Fortnite for the game to pick up every change." : " Launch Fortnite and enjoy.")
-                             + (windowsSession || fortniteSession && fortnite.Length > 0 ? " They undo themselves 2 minutes after you close the game." : "")
+                             + (undoAfterGame ? " They undo themselves 2 minutes after you close the game." : "")
                              + " Use Measure FPS to see the real difference.");
         return true;
     }

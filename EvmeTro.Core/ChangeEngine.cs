@@ -1,137 +1,239 @@
-using System.Security.Cryptography;
-using System.Text;
 using System.Text.Json;
 
 namespace EvmeTro.Core;
 
-public sealed record StatePart(string Key, bool Exists, string Kind, string Data);
-
-/// <summary>Serializes composite states beneath one ordinary SettingState object.</summary>
-public static class CompositeState
+/// <summary>Cross-process journal-scoped engine that preserves concurrent entries.</summary>
+public sealed class ChangeEngine(string journalPath, IEnumerable<IChange> changes, IEntitlements? entitlements = null)
 {
-    public const string Kind = "Composite";
-    static readonly JsonSerializerOptions Options = new() { WriteIndented = false };
+    IEntitlements? _entitlements = entitlements;
+    readonly Dictionary<string, IChange> _changes = changes.ToDictionary(c => c.Descriptor.Id, StringComparer.Ordinal);
+    readonly string _path = Path.GetFullPath(journalPath);
+    public IReadOnlyCollection<IChange> Changes => _changes.Values;
 
-    public static SettingState Create(string scope, IEnumerable<StatePart> parts) =>
-        new(true, Kind, JsonSerializer.Serialize(parts.ToArray(), Options), scope);
-
-    public static IReadOnlyList<StatePart> Parse(SettingState state)
+    FileStream Lock()
     {
-        if (state.Kind != Kind) throw new InvalidDataException("Not a composite state.");
-        return JsonSerializer.Deserialize<StatePart[]>(state.Data, Options) ?? throw new InvalidDataException("Empty composite state.");
+        Directory.CreateDirectory(Path.GetDirectoryName(_path)!);
+        // The exclusive handle on the sibling ".lock" file serializes journal access across
+        // processes; the handle is held until disposed by the caller.
+        try { return new FileStream(_path + ".lock", FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None); }
+        catch (IOException exception) { throw new IOException("Another EvmeTro operation is in progress. Try again when it finishes.", exception); }
     }
 
-    public static string Display(SettingState state)
+    JournalDocument Read()
     {
-        if (state.Kind != Kind) return state.Exists ? (state.Kind == "File" ? "File backup" : state.Data) : "Absent";
-        try
+        if (!File.Exists(_path)) return new();
+        using var stream = File.OpenRead(_path);
+        var journal = JsonSerializer.Deserialize<JournalDocument>(stream, LocalJson.Options) ??
+            throw new InvalidDataException("Journal is empty. Preserve it for recovery.");
+        // Only schemas 1 and 2 are accepted, every entry needs both states, and entry ids must be
+        // unique, because restore matches entries by id.
+        if (journal.Schema is < 1 or > 2 || journal.Entries.Any(entry => entry.Before is null || entry.After is null) ||
+            journal.Entries.Select(entry => entry.Id).Distinct().Count() != journal.Entries.Count)
+            throw new InvalidDataException("Journal format is invalid or newer than this recovery tool. No changes were made.");
+        return journal;
+    }
+
+    /// <summary>
+    /// Saving always stamps schema 2, so reading an older journal and saving it upgrades it in
+    /// place.
+    /// </summary>
+    void Save(JournalDocument journal) { journal.Schema = 2; LocalJson.WriteAtomic(_path, journal); }
+
+    public IReadOnlyList<JournalEntry> Entries()
+    {
+        using var guard = Lock();
+        return Read().Entries.ToArray();
+    }
+
+    public ChangeDescriptor? Describe(string id) => _changes.TryGetValue(id, out var change) ? change.Descriptor : null;
+
+    public bool RestoreNeedsAdministrator(bool temporaryOnly = false, Guid? entryId = null) =>
+        Entries().Any(e => e.Open && (!temporaryOnly || e.Temporary) && (entryId is null || e.Id == entryId) && (Describe(e.ChangeId)?.Administrator ?? true));
+
+    public async Task<IReadOnlyList<ChangePlan>> PlanAsync(IEnumerable<string> ids, CancellationToken token = default)
+    {
+        var plans = new List<ChangePlan>();
+        foreach (var id in ids.Distinct())
         {
-            var parts = Parse(state).Select(p => Short(p.Key) + "=" + (p.Exists ? p.Data : "absent")).ToArray();
-            // Identical key=value pairs are merged with a count, e.g. three equal parts show as
-            // "Key=1 ×3".
-            return parts.Length == 0 ? "None" : string.Join(", ", parts.GroupBy(p => p).Select(g => g.Count() > 1 ? $"{g.Key} ×{g.Count()}" : g.Key));
-        }
-        catch (Exception exception) when (exception is JsonException or InvalidDataException) { return "Unreadable state"; }
-    }
-
-    static string Short(string key)
-    {
-        var i = key.LastIndexOf('|');
-        return i < 0 ? key : key[(i + 1)..];
-    }
-}
-
-/// <summary>Known-schema UTF-8/INI configuration safety with write exclusivity.</summary>
-public static class ConfigurationFile
-{
-    public static SettingState Read(string path)
-    {
-        if (!File.Exists(path)) return new(false, "File", "", Path.GetFullPath(path));
-        // FileShare.None keeps other writers out while the snapshot is taken, so the Base64 data
-        // is one consistent copy.
-        using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.None);
-        if (stream.Length > 4 * 1024 * 1024) throw new InvalidDataException("Configuration exceeds 4 MiB safety limit.");
-        using var memory = new MemoryStream(); stream.CopyTo(memory);
-        return new(true, "File", Convert.ToBase64String(memory.ToArray()), Path.GetFullPath(path));
-    }
-
-    public static void Write(string path, SettingState expected, SettingState desired, Func<bool> gameRunning)
-    {
-        if (gameRunning()) throw new IOException("Close the game before changing its configuration.");
-        if (desired.Kind != "File" || desired.Scope != Path.GetFullPath(path)) throw new InvalidDataException("Configuration target mismatch.");
-        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
-        if (!expected.Exists)
-        {
-            if (!desired.Exists) return;
-            // CreateNew fails if the file appeared after the preview, matching the expectation
-            // that it was absent.
-            using var create = new FileStream(path, FileMode.CreateNew, FileAccess.Write, FileShare.None);
-            var createBytes = Convert.FromBase64String(desired.Data);
-            create.Write(createBytes);
-            create.Flush(true);
-            return;
-        }
-        using var file = new FileStream(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None);
-        using var memory = new MemoryStream();
-        file.CopyTo(memory);
-        // The file is compared with the previewed bytes while still held exclusively, so a change
-        // made after the preview aborts the write instead of being overwritten.
-        if (new SettingState(true, "File", Convert.ToBase64String(memory.ToArray()), Path.GetFullPath(path)) != expected)
-            throw new IOException("Configuration changed after preview.");
-        if (!desired.Exists) throw new InvalidOperationException("Deleting an existing configuration is not supported.");
-        var bytes = Convert.FromBase64String(desired.Data);
-        file.Position = 0;
-        file.Write(bytes);
-        // Truncating after the write drops leftover bytes when the new content is shorter than the
-        // old.
-        file.SetLength(bytes.Length);
-        file.Flush(true);
-    }
-
-    /// <summary>Replaces known INI lines while preserving unrelated formatting/comments.</summary>
-    public static byte[] PatchExistingUtf8(byte[] original, string section, IReadOnlyDictionary<string, string> replacements)
-    {
-        var hasBom = original.AsSpan().StartsWith(new byte[] { 0xEF, 0xBB, 0xBF });
-        // A leading UTF-8 BOM is stripped before decoding and re-added on output, so a file that
-        // had one keeps it and one that lacked it gains none. Invalid UTF-8 throws instead of
-        // being replaced.
-        var text = new UTF8Encoding(false, true).GetString(original, hasBom ? 3 : 0, original.Length - (hasBom ? 3 : 0));
-        // One line ending is chosen for the whole file: CRLF if any appears, else LF. Splitting
-        // and rejoining on it keeps untouched lines byte-identical.
-        var newLine = text.Contains("\r\n") ? "\r\n" : "\n";
-        var lines = text.Split(newLine);
-        var found = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        var inSection = false;
-        for (var i = 0; i < lines.Length; i++)
-        {
-            var trimmed = lines[i].Trim();
-            // A header line switches sections; only keys under the matching section
-            // (case-insensitive) are replaced, and comment lines starting with ';' or '#' are
-            // skipped.
-            if (trimmed.StartsWith('[') && trimmed.EndsWith(']')) inSection = trimmed[1..^1].Equals(section, StringComparison.OrdinalIgnoreCase);
-            else if (inSection && !trimmed.StartsWith(';') && !trimmed.StartsWith('#'))
+            if (!_changes.TryGetValue(id, out var change)) throw new ArgumentException("Unknown operation: " + id);
+            try
             {
-                var equals = lines[i].IndexOf('=');
-                if (equals >= 0)
-                {
-                    var key = lines[i][..equals].Trim();
-                    if (replacements.TryGetValue(key, out var value))
-                    {
-                        // The same key appearing twice in the section is rejected rather than
-                        // guessing which line the game reads.
-                        if (!found.Add(key)) throw new InvalidDataException("Ambiguous duplicate key: " + key);
-                        if (value.Contains('\r') || value.Contains('\n')) throw new InvalidDataException("INI value contains newline.");
-                        // Everything up to and including '=' is kept, so spacing before the value
-                        // survives; only the value text is replaced.
-                        lines[i] = lines[i][..(equals + 1)] + value;
-                    }
-                }
+                var (status, reason) = await change.CheckAsync(token);
+                plans.Add(new(change.Descriptor, status, reason,
+                    status == Support.Supported ? await change.ReadAsync(token) : null,
+                    status == Support.Supported ? await change.DesiredAsync(token) : null));
+            }
+            catch (Exception exception) when (exception is not OperationCanceledException)
+            {
+                // A failing check is turned into an Unsupported plan so one broken change doesn't
+                // block previewing the others.
+                plans.Add(new(change.Descriptor, Support.Unsupported, exception.Message, null, null));
             }
         }
-        // Every requested key must already exist; keys are never appended, so an unfamiliar layout
-        // fails instead of being half-patched.
-        if (found.Count != replacements.Count) throw new InvalidDataException("Unknown schema: requested keys missing. Use the game's settings UI.");
-        var b = Encoding.UTF8.GetBytes(string.Join(newLine, lines));
-        return hasBom ? [.. new byte[] { 0xEF, 0xBB, 0xBF }, .. b] : b;
+        return plans;
+    }
+
+    public async Task<IReadOnlyList<string>> ApplyAsync(IEnumerable<ChangePlan> plans, bool temporary, Guid sessionId, CancellationToken token = default)
+    {
+        using var guard = Lock();
+        var journal = Read();
+        var added = new List<JournalEntry>();
+        var results = new List<string>();
+        try
+        {
+            foreach (var plan in plans)
+            {
+                // The entitlement is re-checked for every plan; restore paths never consult it.
+                if (_entitlements is not null && !_entitlements.IsEnabled("tweaks"))
+                    throw new UnauthorizedAccessException("A current EvmeTro licence is required to apply new changes. Restore remains available.");
+                token.ThrowIfCancellationRequested();
+                if (!_changes.TryGetValue(plan.Descriptor.Id, out var change)) throw new InvalidOperationException("Unknown change in plan.");
+                if (plan.Support != Support.Supported || plan.Before is null || plan.After is null)
+                {
+                    results.Add(plan.Title + ": skipped — " + plan.Reason); continue;
+                }
+                var currentStatus = await change.CheckAsync(token);
+                if (currentStatus.Status != Support.Supported)
+                    throw new InvalidOperationException($"{plan.Title}: compatibility changed: {currentStatus.Reason}");
+                var current = await change.DesiredAsync(token);
+                // The proposed value is recomputed and must equal the previewed one, so the user
+                // applies only what was shown.
+                if (current != plan.After) throw new InvalidOperationException("Proposed value changed. Preview again.");
+                var actual = await change.ReadAsync(token);
+                var existing = journal.Entries.LastOrDefault(e => e.ChangeId == plan.Descriptor.Id && e.Open);
+                if (existing is not null)
+                {
+                    // A matching open Applied entry is left as is, keeping the first recorded
+                    // original instead of overwriting Before with an already-changed value.
+                    if (existing.Status == EntryStatus.Applied && actual == existing.After && actual == plan.After)
+                    { results.Add(plan.Title + ": already applied; original backup retained."); continue; }
+                    throw new InvalidOperationException(plan.Title + ": an unresolved change exists. Restore or review it first.");
+                }
+                if (actual != plan.Before)
+                    throw new InvalidOperationException(plan.Title + ": current value changed after preview. Preview again.");
+                if (actual == plan.After) { results.Add(plan.Title + ": already configured."); continue; }
+                var session = temporary && change.Descriptor.SessionCapable;
+                var entry = new JournalEntry { SessionId = sessionId, Temporary = session,
+                    ChangeId = plan.Descriptor.Id, Source = plan.Descriptor.Source, Before = actual,
+                    After = plan.After, Status = EntryStatus.Prepared };
+                // The entry is saved as Prepared before writing, so a crash mid-write still leaves
+                // an open record to restore from.
+                journal.Entries.Add(entry);
+                Save(journal);
+                added.Add(entry);
+                await change.WriteAsync(actual, entry.After, token);
+                if (await change.ReadAsync(token) != entry.After) throw new IOException("Verification failed: " + plan.Title);
+                entry.Status = EntryStatus.Applied;
+                Save(journal);
+                results.Add(plan.Title + ": applied and verified" + (session ? " for this session" : temporary ? " as a persistent change (cannot be session-only)" : "") +
+                    (change.Descriptor.RestartRequired ? "; takes effect after restart" : "") + ".");
+            }
+        }
+        catch (Exception exception)
+        {
+            // Entries added in this run are rolled back newest first, with no cancellation, so a
+            // cancelled apply still compensates fully.
+            foreach (var entry in added.AsEnumerable().Reverse())
+                await RestoreOne(journal, entry, CancellationToken.None);
+            // Entries still open after rollback ended in conflict or failed restore and need
+            // manual review.
+            var reviewOnly = added.Count(x => x.Open);
+            throw new InvalidOperationException(
+                $"Apply stopped: {exception.Message} Compensating rollback completed; {reviewOnly} change(s) need review in Restore.", exception);
+        }
+        return results;
+    }
+
+    async Task RestoreOne(JournalDocument journal, JournalEntry entry, CancellationToken token)
+    {
+        try
+        {
+            if (!_changes.TryGetValue(entry.ChangeId, out var change)) throw new InvalidOperationException("Operation unavailable in this recovery version.");
+            var current = await change.ReadForRestoreAsync(entry.Before, entry.After, token);
+            // Already at the original value: marked Restored without writing.
+            if (current == entry.Before) entry.Status = EntryStatus.Restored;
+            else if (current != entry.After)
+            {
+                // A value matching neither saved state is left alone and flagged, so later edits
+                // are not lost.
+                entry.Status = EntryStatus.Conflict;
+                entry.Error = "Current value differs from both saved states. Later changes were preserved. Choose keep current value or restore original.";
+                Save(journal);
+                return;
+            }
+            else
+            {
+                // Restore writes only from the recorded After state, so the change sees the exact
+                // state it produced.
+                await change.WriteAsync(entry.After, entry.Before, token);
+                if (await change.ReadForRestoreAsync(entry.Before, entry.After, token) != entry.Before)
+                    throw new IOException("Restoration verification failed.");
+                entry.Status = EntryStatus.Restored;
+            }
+            entry.Error = null;
+        }
+        catch (Exception exception) when (exception is not OperationCanceledException)
+        {
+            entry.Status = EntryStatus.RollbackFailed;
+            entry.Error = exception.Message;
+        }
+        Save(journal);
+    }
+
+    public async Task<IReadOnlyList<JournalEntry>> RestoreAsync(bool temporaryOnly = false, Guid? entryId = null, CancellationToken token = default)
+    {
+        using var guard = Lock();
+        var journal = Read();
+        // Reversed so newer entries are undone before older ones touching the same setting.
+        foreach (var entry in journal.Entries.Where(e => e.Open && (!temporaryOnly || e.Temporary) &&
+            (entryId is null || e.Id == entryId)).Reverse())
+        {
+            token.ThrowIfCancellationRequested();
+            await RestoreOne(journal, entry, token);
+        }
+        return journal.Entries;
+    }
+
+    public async Task<JournalEntry> ResolveAsync(Guid entryId, bool keepCurrent, CancellationToken token = default)
+    {
+        using var guard = Lock();
+        var journal = Read();
+        var entry = journal.Entries.SingleOrDefault(e => e.Id == entryId) ?? throw new ArgumentException("Journal entry not found.");
+        if (!entry.Open) return entry;
+        if (keepCurrent)
+        {
+            entry.Status = EntryStatus.KeptCurrent;
+            // Local time is written into the message only; the status is what marks the entry
+            // closed.
+            entry.Error = $"Current value kept by user choice at {DateTimeOffset.Now:yyyy-MM-dd HH:mm}.";
+            Save(journal);
+            return entry;
+        }
+        try
+        {
+            if (!_changes.TryGetValue(entry.ChangeId, out var change)) throw new InvalidOperationException("Operation unavailable in this recovery version.");
+            var current = await change.ReadForRestoreAsync(entry.Before, entry.After, token);
+            // Unlike RestoreOne, this forces the original back from whatever value is current,
+            // which is how a conflict is resolved toward restore.
+            if (current != entry.Before)
+            {
+                await change.WriteAsync(current, entry.Before, token);
+                if (await change.ReadForRestoreAsync(entry.Before, entry.After, token) != entry.Before) throw new IOException("Restoration verification failed.");
+            }
+            entry.Status = EntryStatus.Restored; entry.Error = null;
+        }
+        catch (Exception exception) when (exception is not OperationCanceledException) { entry.Status = EntryStatus.RollbackFailed; entry.Error = exception.Message; }
+        Save(journal);
+        return entry;
+    }
+
+    public async Task<IReadOnlyList<JournalEntry>> RestoreAllResolvingAsync(bool keepConflicts, CancellationToken token = default)
+    {
+        // A plain restore runs first; only entries it left open, such as conflicts, are then
+        // resolved one by one, each under its own lock.
+        await RestoreAsync(token: token);
+        foreach (var entry in Entries().Where(e => e.Open).ToArray().Reverse())
+            await ResolveAsync(entry.Id, keepConflicts, token);
+        return Entries();
     }
 }

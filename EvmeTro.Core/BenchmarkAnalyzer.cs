@@ -1,5 +1,4 @@
 using System.Globalization;
-using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using Microsoft.VisualBasic.FileIO;
@@ -23,7 +22,7 @@ public static class BenchmarkAnalyzer
         // Size and row caps bound memory use before any parsing work.
         if(new FileInfo(path).Length > 512L * 1024 * 1024)
             throw new InvalidDataException("CSV exceeds the 512 MiB import limit.");
-        using var parser = new TextFieldParser(path, System.Text.Encoding.UTF8, true)
+        using var parser = new TextFieldParser(path, Encoding.UTF8, true)
         {
             TextFieldType = FieldType.Delimited,
             HasFieldsEnclosedInQuotes = true,
@@ -122,13 +121,13 @@ public static class BenchmarkAnalyzer
         var sorted = values.Order().ToArray();
         // Nearest-rank percentile: index is ceil(p*n)-1 clamped to the array, so with 200 sorted
         // intervals the 0.95 value is sorted[189].
-        double Percentile(double by) => sorted[Math.Clamp((int)Math.Ceiling(by * sorted.Length) - 1, 0, sorted.Length - 1)];
+        double Percentile(double fraction) => sorted[Math.Clamp((int)Math.Ceiling(fraction * sorted.Length) - 1, 0, sorted.Length - 1)];
         var averageFps = 1000 / sorted.Average();
         // The 1% low averages the slowest ceil(1% of n) intervals, at least one; 250 intervals use
         // the slowest 3.
-        var low = Math.Max(1, (int)Math.Ceiling(sorted.Length * 0.01));
+        var lowCount = Math.Max(1, (int)Math.Ceiling(sorted.Length * 0.01));
         // The lows are converted to FPS, e.g. a mean worst interval of 25 ms gives 40 FPS.
-        var onePercentLow = 1000 / sorted.TakeLast(low).Average();
+        var onePercentLow = 1000 / sorted.TakeLast(lowCount).Average();
         return new(values.Count, values.Sum() / 1000, averageFps, onePercentLow,
             Percentile(0.5), Percentile(0.95), Percentile(0.99), Percentile(0.999),
             values.Count(v => v > 33.33), values.Count(v => v > 50),
@@ -187,12 +186,12 @@ public static class BenchmarkAnalyzer
         var lowChange = 100 * (optLow / baseLow - 1);
         // A shift counts only if it exceeds both 2% of baseline and three combined standard
         // errors; with baseline 100 FPS and SEMs 0.5 and 0.5, the bar is max(2, 2.12) = 2.12 FPS.
-        var fpsNoise = Math.Abs(optMean - baseMean) > Math.Max(baseMean * 0.02, 3 * Math.Sqrt(baseSem * baseSem + optSem * optSem));
-        var lowNoise = Math.Abs(optLow - baseLow) > Math.Max(baseLow * 0.02, 3 * Math.Sqrt(baseLowSem * baseLowSem + optLowSem * optLowSem));
+        var fpsMeasurable = Math.Abs(optMean - baseMean) > Math.Max(baseMean * 0.02, 3 * Math.Sqrt(baseSem * baseSem + optSem * optSem));
+        var lowMeasurable = Math.Abs(optLow - baseLow) > Math.Max(baseLow * 0.02, 3 * Math.Sqrt(baseLowSem * baseLowSem + optLowSem * optLowSem));
         // Regression takes precedence: a measurable drop in either average or 1% low outweighs a
         // gain in the other.
-        var verdict = fpsNoise && change < 0 || lowNoise && lowChange < 0 ? Verdict.Regression
-            : fpsNoise || lowNoise ? Verdict.Improved : Verdict.NoMeasurableEffect;
+        var verdict = fpsMeasurable && change < 0 || lowMeasurable && lowChange < 0 ? Verdict.Regression
+            : fpsMeasurable || lowMeasurable ? Verdict.Improved : Verdict.NoMeasurableEffect;
         return new(verdict, "", baseMean, optMean, change, baseLow, optLow, lowChange, baseline.Length, opt.Length);
     }
 

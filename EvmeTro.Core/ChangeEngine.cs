@@ -95,10 +95,10 @@ public sealed class ChangeEngine(string journalPath, IEnumerable<IChange> change
                 var currentStatus = await change.CheckAsync(token);
                 if (currentStatus.Status != Support.Supported)
                     throw new InvalidOperationException($"{plan.Title}: compatibility changed: {currentStatus.Reason}");
-                var current = await change.DesiredAsync(token);
+                var desired = await change.DesiredAsync(token);
                 // The proposed value is recomputed and must equal the previewed one, so the user
                 // applies only what was shown.
-                if (current != plan.After) throw new InvalidOperationException("Proposed value changed. Preview again.");
+                if (desired != plan.After) throw new InvalidOperationException("Proposed value changed. Preview again.");
                 var actual = await change.ReadAsync(token);
                 var existing = journal.Entries.LastOrDefault(e => e.ChangeId == plan.Descriptor.Id && e.Open);
                 if (existing is not null)
@@ -112,8 +112,8 @@ public sealed class ChangeEngine(string journalPath, IEnumerable<IChange> change
                 if (actual != plan.Before)
                     throw new InvalidOperationException(plan.Title + ": current value changed after preview. Preview again.");
                 if (actual == plan.After) { results.Add(plan.Title + ": already configured."); continue; }
-                var session = temporary && change.Descriptor.SessionCapable;
-                var entry = new JournalEntry { SessionId = sessionId, Temporary = session,
+                var sessionOnly = temporary && change.Descriptor.SessionCapable;
+                var entry = new JournalEntry { SessionId = sessionId, Temporary = sessionOnly,
                     ChangeId = plan.Descriptor.Id, Source = plan.Descriptor.Source, Before = actual,
                     After = plan.After, Status = EntryStatus.Prepared };
                 // The entry is saved as Prepared before writing, so a crash mid-write still leaves
@@ -125,7 +125,7 @@ public sealed class ChangeEngine(string journalPath, IEnumerable<IChange> change
                 if (await change.ReadAsync(token) != entry.After) throw new IOException("Verification failed: " + plan.Title);
                 entry.Status = EntryStatus.Applied;
                 Save(journal);
-                results.Add(plan.Title + ": applied and verified" + (session ? " for this session" : temporary ? " as a persistent change (cannot be session-only)" : "") +
+                results.Add(plan.Title + ": applied and verified" + (sessionOnly ? " for this session" : temporary ? " as a persistent change (cannot be session-only)" : "") +
                     (change.Descriptor.RestartRequired ? "; takes effect after restart" : "") + ".");
             }
         }
@@ -137,9 +137,9 @@ public sealed class ChangeEngine(string journalPath, IEnumerable<IChange> change
                 await RestoreOne(journal, entry, CancellationToken.None);
             // Entries still open after rollback ended in conflict or failed restore and need
             // manual review.
-            var reviewOnly = added.Count(x => x.Open);
+            var needingReview = added.Count(x => x.Open);
             throw new InvalidOperationException(
-                $"Apply stopped: {exception.Message} Compensating rollback completed; {reviewOnly} change(s) need review in Restore.", exception);
+                $"Apply stopped: {exception.Message} Compensating rollback completed; {needingReview} change(s) need review in Restore.", exception);
         }
         return results;
     }

@@ -69,16 +69,16 @@ public sealed class ClockTrial
 
     private void CheckSensors()
     {
-        var s = device.ReadSensors(); LastReading = s;
+        var reading = device.ReadSensors(); LastReading = reading;
         // Readings count as bad when they are older than 5 seconds, dated more than 1 second in
         // the future, or missing. A missing temperature, power or clock value is a stop condition.
         // Hotspot is optional and is checked only when present. Example: a 6-second-old reading
         // stops the trial even if all values are normal.
-        bool bad = DateTimeOffset.UtcNow - s.At > TimeSpan.FromSeconds(5) || s.At > DateTimeOffset.UtcNow.AddSeconds(1) ||
-            (s.TemperatureC is not { } tempC || !double.IsFinite(tempC) || tempC < 0 || tempC >= 80) || (s.PowerWatts is not { } w || !double.IsFinite(w) || w < 0 || w > 1500) || (s.ClockMhz is not { } c || !double.IsFinite(c) || c < 0 || c > 10000) || (s.HotspotC is { } h && (!double.IsFinite(h) || h < 0 || h >= 95));
+        bool bad = DateTimeOffset.UtcNow - reading.At > TimeSpan.FromSeconds(5) || reading.At > DateTimeOffset.UtcNow.AddSeconds(1) ||
+            (reading.TemperatureC is not { } tempC || !double.IsFinite(tempC) || tempC < 0 || tempC >= 80) || (reading.PowerWatts is not { } watts || !double.IsFinite(watts) || watts < 0 || watts > 1500) || (reading.ClockMhz is not { } mhz || !double.IsFinite(mhz) || mhz < 0 || mhz > 10000) || (reading.HotspotC is { } hotspotC && (!double.IsFinite(hotspotC) || hotspotC < 0 || hotspotC >= 95));
         if (bad) throw new InvalidOperationException("Manual trial stopped: required sensors are missing/stale or a conservative temperature limit was reached (80°C GPU / 95°C hotspot). These are software stop points, not a hardware safety guarantee.");
-        if (!string.IsNullOrEmpty(s.Fault)) throw new InvalidOperationException(s.Fault);
-        if (systemFault() is { } f) throw new InvalidOperationException(f);
+        if (!string.IsNullOrEmpty(reading.Fault)) throw new InvalidOperationException(reading.Fault);
+        if (systemFault() is { } fault) throw new InvalidOperationException(fault);
     }
 
     public async Task RunAsync(int target, int seconds, CancellationToken token)

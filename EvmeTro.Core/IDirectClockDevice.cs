@@ -1,5 +1,3 @@
-using System.Text.Json;
-
 namespace EvmeTro.Core;
 
 public enum ClockTrialState { Prepared, Applied, Restored, Conflict, RestoreFailed }

@@ -76,19 +76,19 @@ public sealed class IniDocument
 
     private static bool IsHeader(string line, out string name)
     {
-        string t = line.Trim();
-        name = t.Length > 1 && t[0] == '[' && t[^1] == ']' ? t[1..^1] : "";
+        string trimmed = line.Trim();
+        name = trimmed.Length > 1 && trimmed[0] == '[' && trimmed[^1] == ']' ? trimmed[1..^1] : "";
         return name.Length > 0;
     }
 
     private static string? KeyOf(string line)
     {
-        string t = line.TrimStart();
+        string trimmed = line.TrimStart();
         // Lines starting with these characters are never keys, even when they contain '=', so
         // commented-out settings are left alone.
-        if (t.Length == 0 || t[0] is ';' or '#' or '!' or '+' or '-' or '.' || t[0] == '[') return null;
-        int eq = t.IndexOf('=');
-        return eq > 0 ? t[..eq].Trim() : null;
+        if (trimmed.Length == 0 || trimmed[0] is ';' or '#' or '!' or '+' or '-' or '.' || trimmed[0] == '[') return null;
+        int eq = trimmed.IndexOf('=');
+        return eq > 0 ? trimmed[..eq].Trim() : null;
     }
 
     private (List<int> Lines, int InsertAfter, bool SectionExists) Find(string section, string key)
@@ -107,12 +107,12 @@ public sealed class IniDocument
             }
             else if (inSection)
             {
-                string? k = KeyOf(_lines[i]);
-                if (k is null) continue;
+                string? lineKey = KeyOf(_lines[i]);
+                if (lineKey is null) continue;
                 // Insertion goes after the last key line, not the last line, so a new key lands
                 // above trailing comments or blank lines in the section.
                 insertAfter = i + 1;
-                if (k.Equals(key, StringComparison.OrdinalIgnoreCase)) found.Add(i);
+                if (lineKey.Equals(key, StringComparison.OrdinalIgnoreCase)) found.Add(i);
             }
         }
         return (found, insertAfter, sectionExists);
@@ -141,16 +141,16 @@ public sealed class IniDocument
     {
         // Keys are lowercased to match the case-insensitive lookups, so "[Video] Fps" and "[video]
         // fps" count as one entry.
-        var b = before.Entries().ToDictionary(e => (e.Section.ToLowerInvariant(), e.Key.ToLowerInvariant(), e.Occurrence), e => e.Value);
-        var a = after.Entries().ToDictionary(e => (e.Section.ToLowerInvariant(), e.Key.ToLowerInvariant(), e.Occurrence), e => e.Value);
+        var beforeValues = before.Entries().ToDictionary(e => (e.Section.ToLowerInvariant(), e.Key.ToLowerInvariant(), e.Occurrence), e => e.Value);
+        var afterValues = after.Entries().ToDictionary(e => (e.Section.ToLowerInvariant(), e.Key.ToLowerInvariant(), e.Occurrence), e => e.Value);
         // Original spelling is taken from the first occurrence seen, preferring the before
         // document, for display only.
         var names = before.Entries().Concat(after.Entries())
             .GroupBy(e => (e.Section.ToLowerInvariant(), e.Key.ToLowerInvariant(), e.Occurrence))
             .ToDictionary(g => g.Key, g => (g.First().Section, g.First().Key));
-        return b.Keys.Union(a.Keys)
-            .Where(k => b.GetValueOrDefault(k) != a.GetValueOrDefault(k))
-            .Select(k => (names[k].Section, names[k].Key, (string?)b.GetValueOrDefault(k), (string?)a.GetValueOrDefault(k)))
+        return beforeValues.Keys.Union(afterValues.Keys)
+            .Where(k => beforeValues.GetValueOrDefault(k) != afterValues.GetValueOrDefault(k))
+            .Select(k => (names[k].Section, names[k].Key, beforeValues.GetValueOrDefault(k), afterValues.GetValueOrDefault(k)))
             .ToArray();
     }
 

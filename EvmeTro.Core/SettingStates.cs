@@ -1,4 +1,3 @@
-using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 
@@ -66,8 +65,7 @@ public static class ConfigurationFile
             // CreateNew fails if the file appeared after the preview, matching the expectation
             // that it was absent.
             using var create = new FileStream(path, FileMode.CreateNew, FileAccess.Write, FileShare.None);
-            var createBytes = Convert.FromBase64String(desired.Data);
-            create.Write(createBytes);
+            create.Write(Convert.FromBase64String(desired.Data));
             create.Flush(true);
             return;
         }
@@ -131,7 +129,7 @@ public static class ConfigurationFile
         // Every requested key must already exist; keys are never appended, so an unfamiliar layout
         // fails instead of being half-patched.
         if (found.Count != replacements.Count) throw new InvalidDataException("Unknown schema: requested keys missing. Use the game's settings UI.");
-        var b = Encoding.UTF8.GetBytes(string.Join(newLine, lines));
-        return hasBom ? [.. new byte[] { 0xEF, 0xBB, 0xBF }, .. b] : b;
+        var patched = Encoding.UTF8.GetBytes(string.Join(newLine, lines));
+        return hasBom ? [.. new byte[] { 0xEF, 0xBB, 0xBF }, .. patched] : patched;
     }
 }

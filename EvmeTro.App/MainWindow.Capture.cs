@@ -78,7 +78,7 @@ public partial class MainWindow : Window
     }
 
     private static void Open(string url) => Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
-    private void OpenFortniteGuide(object sender, RoutedEventArgs e) => Open("https://www.epicgames.com/help/c-34254770/c-38015632/my-rendering-mode-option-in-fortnite-was-not-saved-a22616652");
+    private void OpenFortniteGuide(object sender, RoutedEventArgs e) => Open(FortniteProvider.RenderingGuide);
     private void OpenNvidia(object sender, RoutedEventArgs e) => Open("https://developer.nvidia.com/nvapi");
     private void OpenAmd(object sender, RoutedEventArgs e) => Open("https://gpuopen.com/adlx/");
     private void OpenIntel(object sender, RoutedEventArgs e) => Open("https://intel.github.io/drivers.gpu.control-library/Control/api.html");
@@ -97,7 +97,7 @@ public partial class MainWindow : Window
         var processes = FortniteProvider.GameProcesses();
         // The finally block disposes every returned process, including the matched one. Only its
         // Id is used after that.
-        try { return (processes.FirstOrDefault(p => p.ProcessName.Equals("FortniteClient-Win64-Shipping", StringComparison.OrdinalIgnoreCase))
+        try { return (processes.FirstOrDefault(p => p.ProcessName.Equals(FortniteProvider.ShippingProcess, StringComparison.OrdinalIgnoreCase))
             ?? throw new InvalidOperationException("Start Fortnite and go to your scene first.")).Id; }
         finally { foreach (var p in processes) p.Dispose(); }
     }

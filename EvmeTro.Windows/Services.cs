@@ -101,7 +101,7 @@ public sealed class CaptureService
     {
         using var process = System.Diagnostics.Process.GetProcessById(pid);
         if (!process.ProcessName.Equals(
-                "FortniteClient-Win64-Shipping", StringComparison.OrdinalIgnoreCase))
+                FortniteProvider.ShippingProcess, StringComparison.OrdinalIgnoreCase))
             throw new InvalidOperationException("Capture supports the Fortnite shipping process only in this release.");
     }
 

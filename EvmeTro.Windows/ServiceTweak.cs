@@ -8,6 +8,7 @@ namespace EvmeTro.Windows;
 public sealed class ServiceTweak(ChangeDescriptor descriptor, string service) : IPrivilegedChange
 {
     private const uint QueryConfig = 0x1, ChangeConfig = 0x2, QueryStatus = 0x4, EnumerateDependents = 0x8, Start = 0x10, Stop = 0x20;
+    private const uint ManagerConnect = 0x1;
     /// <summary>
     /// The value -1 means "leave unchanged" for each field of ChangeServiceConfigW.
     /// </summary>
@@ -28,13 +29,13 @@ public sealed class ServiceTweak(ChangeDescriptor descriptor, string service) : 
     {
         // The manager handle is closed in finally; closing it leaves the returned service handle
         // usable.
-        nint manager = Native.OpenSCManagerW(null, null, QueryConfig);
+        nint manager = Native.OpenSCManagerW(null, null, ManagerConnect);
         if (manager == 0) throw new Win32Exception();
         try
         {
-            nint h = Native.OpenServiceW(manager, name, access);
-            if (h == 0) throw new Win32Exception();
-            return h;
+            nint handle = Native.OpenServiceW(manager, name, access);
+            if (handle == 0) throw new Win32Exception();
+            return handle;
         }
         finally { Native.CloseServiceHandle(manager); }
     }
@@ -82,17 +83,17 @@ public sealed class ServiceTweak(ChangeDescriptor descriptor, string service) : 
     {
         try
         {
-            nint h = Open(service, QueryConfig | QueryStatus | EnumerateDependents);
+            nint handle = Open(service, QueryConfig | QueryStatus | EnumerateDependents);
             try
             {
                 // Only active dependents are asked for; any nonzero required size means at least
                 // one exists.
-                Native.EnumDependentServicesW(h, 1, IntPtr.Zero, 0, out int need, out _);
+                Native.EnumDependentServicesW(handle, 1, IntPtr.Zero, 0, out int need, out _);
                 return Task.FromResult(need > 0
                     ? (Support.Unsupported, "Other running services depend on this service. It is left running.")
                     : (Support.Supported, "Stopped and set to Disabled for the session; the original startup type and state come back when the session ends."));
             }
-            finally { Native.CloseServiceHandle(h); }
+            finally { Native.CloseServiceHandle(handle); }
         }
         catch (Win32Exception e) when (e.NativeErrorCode == ServiceDoesNotExist)
         {
@@ -105,17 +106,17 @@ public sealed class ServiceTweak(ChangeDescriptor descriptor, string service) : 
     /// <returns>The current service state.</returns>
     public Task<SettingState> ReadAsync(CancellationToken token)
     {
-        nint h = Open(service, QueryConfig | QueryStatus);
+        nint handle = Open(service, QueryConfig | QueryStatus);
         try
         {
-            uint type = StartType(h);
+            uint type = StartType(handle);
             // The start type is read before waiting for a stable state. Types outside 0 to 4 show
             // as "Type" plus the number.
             return Task.FromResult(new SettingState(true, "Service",
-                Name(WaitStable(h, TimeSpan.FromSeconds(15))) + Separator + (type < StartTypes.Length ? StartTypes[type] : "Type" + type),
+                Name(WaitStable(handle, TimeSpan.FromSeconds(15))) + Separator + (type < StartTypes.Length ? StartTypes[type] : "Type" + type),
                 Scope));
         }
-        finally { Native.CloseServiceHandle(h); }
+        finally { Native.CloseServiceHandle(handle); }
     }
 
     /// <summary>Names the fixed desired service state.</summary>

@@ -41,7 +41,7 @@ try
         Console.WriteLine();
         var typed = key.ToString().Trim();
         // The recovery word is matched after trimming, in any case, before the empty check. It
-        // starts the helper without touching the licence.
+        // starts the recovery console without touching the licence.
         if (typed.Equals("RECOVERY", StringComparison.OrdinalIgnoreCase))
         {
             Process.Start(new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "EvmeTro.Recovery.exe"), "--interactive") { UseShellExecute = true });

@@ -20,7 +20,7 @@ internal sealed class AdlxDevice : IAdlxDevice
     private nint _support;
     private bool _initialized;
     private bool _ownsSession;
-    private bool _hotspot;
+    private bool _hotspotSupported;
     private bool _disposed;
     private bool _statesInterface;
     private string? _stateContext;
@@ -109,7 +109,7 @@ internal sealed class AdlxDevice : IAdlxDevice
             {
                 throw new NotSupportedException("AMD did not expose all required live clock, GPU temperature and GPU power sensors.");
             }
-            _hotspot = Supported(_support, 7);
+            _hotspotSupported = Supported(_support, 7);
         }
         catch
         {
@@ -182,7 +182,7 @@ internal sealed class AdlxDevice : IAdlxDevice
             Check(Method<Number>(metrics, 7)(metrics, out double edge), "GPU temperature");
             Check(Method<Number>(metrics, 9)(metrics, out double power), "GPU power");
             double? hotspot = null;
-            if (_hotspot)
+            if (_hotspotSupported)
             {
                 Check(Method<Number>(metrics, 8)(metrics, out double value), "GPU hotspot");
                 hotspot = value;

@@ -12,7 +12,7 @@ public sealed class InventoryService
    // Each WMI class is queried on its own with an 8-second timeout, so one missing or denied class
    // only adds a warning and the rest of the inventory still fills in. Cancellation is checked per
    // row and is not caught here, so it ends the whole capture.
-   try{using var q=new ManagementObjectSearcher("SELECT "+string.Join(',',fields)+" FROM "+className);q.Options.Timeout=System.TimeSpan.FromSeconds(8);using var c=q.Get();foreach(ManagementBaseObject o in c){token.ThrowIfCancellationRequested();using(o)act(o);}}
+   try{using var searcher=new ManagementObjectSearcher("SELECT "+string.Join(',',fields)+" FROM "+className);searcher.Options.Timeout=System.TimeSpan.FromSeconds(8);using var results=searcher.Get();foreach(ManagementBaseObject o in results){token.ThrowIfCancellationRequested();using(o)act(o);}}
    catch(Exception ex) when(ex is ManagementException or System.UnauthorizedAccessException or System.Runtime.InteropServices.COMException) {warnings.Add(className+": unavailable ("+ex.Message+")");}
   }
   add("Win32_Processor",["Name","Manufacturer","NumberOfCores","NumberOfLogicalProcessors","MaxClockSpeed"],r=>{cpuVendor=Get(r,"Manufacturer");items.Add(new("CPU",Get(r,"Name"),$"{cpuVendor} · {Get(r,"NumberOfCores")} cores / {Get(r,"NumberOfLogicalProcessors")} threads · WMI MaxClockSpeed {Get(r,"MaxClockSpeed")} MHz (not measured turbo or live clock)"));});
@@ -35,7 +35,7 @@ public sealed class InventoryService
   bool supportedPlatform=OperatingSystem.IsWindowsVersionAtLeast(10,0,22000,0)&&System.Runtime.InteropServices.RuntimeInformation.OSArchitecture==System.Runtime.InteropServices.Architecture.X64;
   // An AC line status of 255 means unknown and becomes null; only a status of 1 counts as plugged
   // in.
-  bool? plugged=Native.GetSystemPowerStatus(out Native.PowerStatus p)?(p.Ac==255?null:p.Ac==1):null;
+  bool? plugged=Native.GetSystemPowerStatus(out Native.PowerStatus power)?(power.Ac==255?null:power.Ac==1):null;
   items.Add(new("Telemetry","Live sensors","Temperature, power, throttling and utilization unavailable in this build. No sensor driver is installed."));
   // The "(main)" mark needs the GDI name to match the primary display. Displays without a GDI name
   // fall back to showing only their refresh rate.
@@ -66,5 +66,5 @@ public sealed class InventoryService
  /// Only controllers whose PNP ID starts with PCI\ are counted. Any WMI failure returns 0 instead
  /// of throwing.
  /// </summary>
- public static int GpuCount(){try{using var q=new ManagementObjectSearcher("SELECT PNPDeviceID FROM Win32_VideoController");q.Options.Timeout=System.TimeSpan.FromSeconds(8);using var c=q.Get();int n=0;foreach(ManagementBaseObject o in c)using(o)if((o["PNPDeviceID"]?.ToString()??"").StartsWith(@"PCI\",System.StringComparison.OrdinalIgnoreCase))n++;return n;}catch(Exception ex) when(ex is ManagementException or System.UnauthorizedAccessException or System.Runtime.InteropServices.COMException) {return 0;}}
+ public static int GpuCount(){try{using var searcher=new ManagementObjectSearcher("SELECT PNPDeviceID FROM Win32_VideoController");searcher.Options.Timeout=System.TimeSpan.FromSeconds(8);using var results=searcher.Get();int count=0;foreach(ManagementBaseObject o in results)using(o)if((o["PNPDeviceID"]?.ToString()??"").StartsWith(@"PCI\",System.StringComparison.OrdinalIgnoreCase))count++;return count;}catch(Exception ex) when(ex is ManagementException or System.UnauthorizedAccessException or System.Runtime.InteropServices.COMException) {return 0;}}
 }

@@ -70,7 +70,7 @@ public static class FortniteCatalog
                     Reversible: false, StartsProcess: false, Risk: risk, Administrator: true,
                     Category: "Fortnite", Profiles: profiles,
                     Technical: "GameUserSettings.ini " + string.Join("; ", targets.Select(
-                        t => $"[{t.Section}] {t.Key}={t.Value()?.ToString() ?? "(removed)"}")),
+                        t => $"[{t.Section}] {t.Key}={t.Value() ?? "(removed)"}")),
                     false, group),
                 targets, verify, file, schema);
 
@@ -146,17 +146,17 @@ public static class FortniteCatalog
             "Flatter lighting and no shadows; some effects are harder to read.", C | E,
             [Scal("Shadow", 0), Scal("GlobalIllumination", 0), Scal("Reflection", 0),
              Scal("PostProcess", 0), Scal("Effects", 0), Scal("Foliage", 0), Scal("AntiAliasing", 0)],
-            r => Scal3(r,
+            r => ScalabilityMatches(r,
                 ("Shadow", 0), ("GlobalIllumination", 0), ("Reflection", 0), ("PostProcess", 0),
                 ("Effects", 0), ("Foliage", 0), ("AntiAliasing", 0)), risk: Risk.Low));
         changes.Add(Make("fortnite.view-distance-medium", "View distance: medium",
             "Draws distant objects in less detail.",
             "Distant players and builds can appear later; a competitive tradeoff.", E,
-            [Scal("ViewDistance", 1)], r => Scal3(r, ("ViewDistance", 1)), risk: Risk.High));
+            [Scal("ViewDistance", 1)], r => ScalabilityMatches(r, ("ViewDistance", 1)), risk: Risk.High));
         changes.Add(Make("fortnite.textures-low", "Textures: low",
             "Lowest texture quality, freeing video memory.",
             "Blurry surfaces. Usually little FPS gain on GPUs with 8 GB or more.", E,
-            [Scal("Texture", 0)], r => Scal3(r, ("Texture", 0))));
+            [Scal("Texture", 0)], r => ScalabilityMatches(r, ("Texture", 0))));
         // No verifier, so the launch report cannot confirm this change. The same holds for the
         // grass, Nanite and ray-tracing entries.
         changes.Add(Make("fortnite.meshes-low", "Meshes: low (Performance mode)",
@@ -201,7 +201,7 @@ public static class FortniteCatalog
                 percent == 67 ? ProfileSet.Extreme : Custom,
                 [Scal("Resolution", percent)],
                 r => r.ScreenPercentage is { } percentage
-                    ? Math.Abs(percentage - percent) < 0.5 : (bool?)null, group: GroupRenderScale));
+                    ? Math.Abs(percentage - percent) < 0.5 : null, group: GroupRenderScale));
         }
         return changes;
     }
@@ -210,9 +210,9 @@ public static class FortniteCatalog
     /// Returns null when any expected group is absent from the report, so a partial report is never
     /// judged. Otherwise it returns true only if every level matches exactly.
     /// </summary>
-    internal static bool? Scal3(FortniteLaunchReport r, params (string Group, int Level)[] expected)
-        => expected.All(e => r.Scalability.ContainsKey(e.Group))
-            ? expected.All(e => r.Scalability[e.Group] == e.Level) : null;
+    internal static bool? ScalabilityMatches(FortniteLaunchReport report, params (string Group, int Level)[] expected)
+        => expected.All(e => report.Scalability.ContainsKey(e.Group))
+            ? expected.All(e => report.Scalability[e.Group] == e.Level) : null;
 }
 
 /// <summary>

@@ -54,13 +54,13 @@ public sealed class FortniteSchemaStore(string path, Func<string> version)
 
     public FortniteSchemaRecord Current(FortniteSchemaDocument doc)
     {
-        var v = version();
+        var gameVersion = version();
         // A version seen for the first time gets a new record, added to the document so the
         // following Save keeps it.
-        var record = doc.Versions.FirstOrDefault(r => r.GameVersion == v);
+        var record = doc.Versions.FirstOrDefault(r => r.GameVersion == gameVersion);
         if (record is null)
         {
-            record = new FortniteSchemaRecord { GameVersion = v };
+            record = new FortniteSchemaRecord { GameVersion = gameVersion };
             doc.Versions.Add(record);
         }
         return record;
@@ -68,10 +68,10 @@ public sealed class FortniteSchemaStore(string path, Func<string> version)
 
     public (Support, string) Check(string id, IReadOnlyList<IniTarget> targets, IniDocument file)
     {
-        var v = version();
+        var gameVersion = version();
         // An undetected version would file records under a placeholder, so editing is refused
         // instead.
-        if (v.StartsWith("Unknown", StringComparison.OrdinalIgnoreCase))
+        if (gameVersion.StartsWith("Unknown", StringComparison.OrdinalIgnoreCase))
             return (Support.Unsupported, "Fortnite version not detected; settings are left read-only.");
         lock (_gate)
         {
@@ -79,21 +79,21 @@ public sealed class FortniteSchemaStore(string path, Func<string> version)
             var record = Current(doc);
             // The most recently first-seen other version is the baseline for spotting keys an
             // update removed.
-            var previous = doc.Versions.Where(r => r.GameVersion != v).OrderByDescending(r => r.FirstSeen).FirstOrDefault();
+            var previous = doc.Versions.Where(r => r.GameVersion != gameVersion).OrderByDescending(r => r.FirstSeen).FirstOrDefault();
             // TryAdd keeps the first observation per version, so later writes by this tool cannot
             // make a key look as if the update brought it.
             foreach (var t in targets) record.KeysPresent.TryAdd(t.Id, file.Get(t.Section, t.Key) is not null);
             // Saved before any return so the key snapshot is stored even when the setting is
             // refused.
             Save(doc);
-            if (record.Rejected.TryGetValue(id, out var why)) return (Support.Unsupported, $"Fortnite {v} did not apply this setting at launch ({why}). Left read-only for this version.");
+            if (record.Rejected.TryGetValue(id, out var why)) return (Support.Unsupported, $"Fortnite {gameVersion} did not apply this setting at launch ({why}). Left read-only for this version.");
             // A key counts as gone only if the previous version had it and this version did not
             // when first checked; with no previous version nothing is gone.
             var gone = targets.Where(t => previous?.KeysPresent.GetValueOrDefault(t.Id) == true && !record.KeysPresent.GetValueOrDefault(t.Id)).Select(t => t.Key).ToArray();
             if (gone.Length > 0) return (Support.Unsupported, "After the Fortnite update the settings file no longer has " + string.Join(", ", gone) + ". Left read-only until the game writes it again.");
             return (Support.Supported, record.Verified.TryGetValue(id, out var ok)
-                ? "Verified on Fortnite " + v + ": " + ok
-                : "Keys found in your settings file for Fortnite " + v + ". Checked against the game log after the next launch.");
+                ? "Verified on Fortnite " + gameVersion + ": " + ok
+                : "Keys found in your settings file for Fortnite " + gameVersion + ". Checked against the game log after the next launch.");
         }
     }
 

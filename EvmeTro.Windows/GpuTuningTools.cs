@@ -61,8 +61,8 @@ public static class GpuTuningTools
         SignatureTrust.Verify(path, certificate.Thumbprint);
         // Takes the O= field from the certificate subject, either quoted (which may hold commas,
         // as in the AMD names) or up to the next comma.
-        var organization = Regex.Match(certificate.Subject, "(?:^|,\\s*)O=(?:\"([^\"]+)\"|([^,]+))").Groups;
-        string value = organization[1].Success ? organization[1].Value : organization[2].Value.Trim();
+        var groups = Regex.Match(certificate.Subject, "(?:^|,\\s*)O=(?:\"([^\"]+)\"|([^,]+))").Groups;
+        string organization = groups[1].Success ? groups[1].Value : groups[2].Value.Trim();
         string[] expected = vendor switch
         {
             GpuVendor.Amd => ["Advanced Micro Devices", "Advanced Micro Devices Inc.", "Advanced Micro Devices, Inc."],
@@ -72,9 +72,9 @@ public static class GpuTuningTools
         };
         // A valid signature alone is not enough: the organization must match the chosen vendor, so
         // another vendor's signed binary is refused.
-        if (!expected.Contains(value, StringComparer.OrdinalIgnoreCase))
+        if (!expected.Contains(organization, StringComparer.OrdinalIgnoreCase))
             throw new CryptographicException("The application is not signed by the selected GPU vendor. Use the official vendor download.");
-        return value;
+        return organization;
     }
 
     public static void Open(string path, GpuVendor vendor)

@@ -95,7 +95,7 @@ public static class HelperHost
             if (request.Operation == "clock-start")
             {
                 if (!request.ClockRiskAccepted) throw new InvalidOperationException("Manual clock trials require explicit risk acceptance in EvmeTro.");
-                clocks.Start(request.ClockVendor!, request.ClockDevice ?? "", request.ClockExpected!, request.ClockTarget!, request.Duration, licensedClock.Token);
+                clocks.Start(request.ClockVendor, request.ClockDevice ?? "", request.ClockExpected, request.ClockTarget, request.Duration, licensedClock.Token);
                 response = new(true, Detail: "Manual clock trial requested. It always restores the original setting.");
             }
             else if (request.Operation == "clock-keep")

@@ -63,12 +63,12 @@ public sealed class RegistryItem(
     /// <param name="value">Exact DirectX preference value, including units for delays.</param>
     public static RegistryItem DirectXSetting(string name, string key, string value)
     {
-        return new(RegistryHive.CurrentUser, @"Software\Microsoft\DirectX\UserGpuPreferences", name, c =>
+        return new(RegistryHive.CurrentUser, @"Software\Microsoft\DirectX\UserGpuPreferences", name, current =>
         {
             // Any existing value that is missing or not a String counts as empty. Pairs without
             // '=' and every pair for this key, matched case-insensitively, are dropped; the others
             // keep their order.
-            var pairs = (c.Exists && c.Kind == "String" ? c.Data : "")
+            var pairs = (current.Exists && current.Kind == "String" ? current.Data : "")
                 .Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
                 .Select(p => p.Split('=', 2))
                 .Where(p => p.Length == 2 && !p[0].Equals(key, StringComparison.OrdinalIgnoreCase))
@@ -77,7 +77,7 @@ public sealed class RegistryItem(
             // The updated pair always goes last. For example, "A=1;GPUPreference=0;" with key
             // GPUPreference and value 2 gives "A=1;GPUPreference=2;".
             pairs.Add(key + "=" + value + ";");
-            return c with { Exists = true, Kind = "String", Data = string.Concat(pairs) };
+            return current with { Exists = true, Kind = "String", Data = string.Concat(pairs) };
         });
     }
 
@@ -86,11 +86,11 @@ public sealed class RegistryItem(
     /// <param name="flag">Compatibility-layer flag exactly as Windows accepts it.</param>
     public static RegistryItem CompatibilityFlag(string executable, string flag)
     {
-        return new(RegistryHive.CurrentUser, @"Software\Microsoft\Windows NT\CurrentVersion\AppCompatFlags\Layers", executable, c =>
+        return new(RegistryHive.CurrentUser, @"Software\Microsoft\Windows NT\CurrentVersion\AppCompatFlags\Layers", executable, current =>
         {
             // A lone "~" token is dropped here because the prefix is added back once when the
             // string is rebuilt.
-            var flags = (c.Exists && c.Kind == "String" ? c.Data : "")
+            var flags = (current.Exists && current.Kind == "String" ? current.Data : "")
                 .Split(' ', StringSplitOptions.RemoveEmptyEntries)
                 .Where(f => f != "~")
                 .ToList();
@@ -99,7 +99,7 @@ public sealed class RegistryItem(
             if (!flags.Contains(flag, StringComparer.OrdinalIgnoreCase)) flags.Add(flag);
             // For example, "~ RUNASADMIN" with flag HIGHDPIAWARE gives "~ RUNASADMIN
             // HIGHDPIAWARE".
-            return c with { Exists = true, Kind = "String", Data = "~ " + string.Join(' ', flags) };
+            return current with { Exists = true, Kind = "String", Data = "~ " + string.Join(' ', flags) };
         });
     }
 }

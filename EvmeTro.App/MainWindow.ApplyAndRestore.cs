@@ -80,13 +80,13 @@ public partial class MainWindow : Window
         // changes.
         if (_directClockRunning)
         {
-            await _helper.SendAsync(new HelperRequest("clock-stop", null, null, null, 0, 0, 0, null, default, null, 0, 0, false, null), _operation.Token);
+            await _helper.SendAsync(new HelperRequest("clock-stop"), _operation.Token);
             await RefreshClockMonitorAsync();
         }
         var journal = ClockTrialManager.ReadJournal();
         // An unfinished clock trial journal is recovered before settings are restored.
         if (journal is not null && journal.State != ClockTrialState.Restored)
-            await _helper.SendAsync(new HelperRequest("clock-recover", null, null, null, 0, 0, 0, null, default, null, 0, 0, false, null), _operation.Token);
+            await _helper.SendAsync(new HelperRequest("clock-recover"), _operation.Token);
         ExplainApproval(temporary);
         await Task.Run(() => _engine.RestoreAsync(temporary, null, _operation.Token));
         SessionWatch.Disarm();

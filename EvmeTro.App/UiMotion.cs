@@ -79,7 +79,7 @@ public static class UiMotion
     {
         // Animation state must win over the XAML's initial value and remains
         // removable when a completed entrance transparently returns to it.
-        var element = (FrameworkElement)sender!;
+        var element = (FrameworkElement)sender;
         var translation = Translation(element);
         // Clearing the animations and setting final values first means a hidden card or a skipped
         // animation still ends fully opaque and in place.

@@ -91,12 +91,12 @@ public sealed class ChangeRow : INotifyPropertyChanged
     /// <summary>
     /// The operating result is the coloured badge.
     /// </summary>
-    public Brush StatusBrush => Kind().Item1;
-    public Brush StatusBackground => Kind().Item2;
+    public Brush StatusBrush => StatusColors().Foreground;
+    public Brush StatusBackground => StatusColors().Background;
 
-    private (Brush, Brush) Kind()
+    private (Brush Foreground, Brush Background) StatusColors()
     {
-        (SolidColorBrush t, SolidColorBrush b) = Status switch
+        return Status switch
         {
             "Ready" => (Palette.Yellow, Palette.YellowBg),
             "Already set" => (Palette.Green, Palette.GreenBg),
@@ -104,7 +104,6 @@ public sealed class ChangeRow : INotifyPropertyChanged
             var s when s.Contains("review") || s.StartsWith("Changed back") => (Palette.Red, Palette.RedBg),
             _ => (Palette.Grey, Palette.GreyBg),
         };
-        return (t, b);
     }
     public string Effect { get => _effect; set { _effect = value; Changed(); } }
 

@@ -63,16 +63,16 @@ public partial class MainWindow : Window
             // Keys are treated as game bookkeeping only by their names. For example, any key
             // starting with "Last" or "Cached", or containing "Time", "Count" or "Stats", is
             // counted as bookkeeping, even if it is a real setting.
-            var experience = diff.Where(d => d.Key.StartsWith("Last", StringComparison.OrdinalIgnoreCase) || d.Key.Contains("Time", StringComparison.OrdinalIgnoreCase)
+            var bookkeeping = diff.Where(d => d.Key.StartsWith("Last", StringComparison.OrdinalIgnoreCase) || d.Key.Contains("Time", StringComparison.OrdinalIgnoreCase)
                 || d.Key.Contains("Count", StringComparison.OrdinalIgnoreCase) || d.Key.StartsWith("Cached", StringComparison.OrdinalIgnoreCase) || d.Key.Contains("Stats", StringComparison.OrdinalIgnoreCase)).ToArray();
             // A null Before means the key was missing from the snapshot. A null After means the
             // game removed it.
-            var settingKeys = diff.Except(experience).Select(d => $"[{d.Section}] {d.Key}: {d.Before ?? "(absent)"} → {d.After ?? "(removed)"}").ToArray();
+            var settingKeys = diff.Except(bookkeeping).Select(d => $"[{d.Section}] {d.Key}: {d.Before ?? "(absent)"} → {d.After ?? "(removed)"}").ToArray();
             // Nothing is recorded when only bookkeeping keys changed. Each line is stamped with
             // local time.
             if (settingKeys.Length > 0) FortniteSchemaStore.Installed.RecordLearned(settingKeys.Select(l => $"{DateTimeOffset.Now:yyyy-MM-dd HH:mm} {l}"));
             DiffBox.Text = (settingKeys.Length == 0 ? "No setting keys changed." : "Changed by the game menu (recorded for this game version):\n" + string.Join("\n", settingKeys))
-                + (experience.Length == 0 ? "" : "\n\nAlso changed (game bookkeeping, not recorded): " + string.Join(", ", experience.Select(n => n.Key).Distinct()));
+                + (bookkeeping.Length == 0 ? "" : "\n\nAlso changed (game bookkeeping, not recorded): " + string.Join(", ", bookkeeping.Select(n => n.Key).Distinct()));
         }
         catch (Exception ex) when (ex is IOException or InvalidOperationException or InvalidDataException or UnauthorizedAccessException) { Notify(Kind.Warning, ex.Message); }
     }
@@ -135,16 +135,15 @@ public partial class MainWindow : Window
 
     private BenchmarkRun CreateRun(string csv, string group, string scene, int warmup, string version, string settings, bool userConfirmedNative, string source, RunTelemetry? telemetry = null, Guid? experiment = null)
     {
-        var a = BenchmarkAnalyzer.Import(csv, userConfirmedNative, "FortniteClient-Win64-Shipping.exe");
-        var inventory = _inventory?.Items.Where(x => x.Category == "Driver").Select(x => x.Name + "=" + x.Details) ?? [];
-        var identity = string.Join(";", inventory);
+        var statistics = BenchmarkAnalyzer.Import(csv, userConfirmedNative, "FortniteClient-Win64-Shipping.exe");
+        var identity = string.Join(";", _inventory?.Items.Where(x => x.Category == "Driver").Select(x => x.Name + "=" + x.Details) ?? []);
         var hardware = string.Join(";", _inventory?.Items.Where(x => x.Category is "CPU" or "GPU" or "Memory module").Select(x => x.Name) ?? []);
         // Empty driver or hardware lists mean the inventory hasn't been read yet. A run without
         // them couldn't be compared across machines or drivers.
         if (string.IsNullOrWhiteSpace(identity) || string.IsNullOrWhiteSpace(hardware)) throw new InvalidOperationException("Hardware information isn't available yet. Open This PC and press Read hardware again.");
         return new BenchmarkRun(Guid.NewGuid(), DateTimeOffset.UtcNow, group, scene, warmup, version, identity,
-            Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(hardware))), settings, a.NativeEvidence.Length > 0,
-            BenchmarkAnalyzer.HashFile(csv), source + (a.NativeEvidence == "FrameType" ? "; native rendering from PresentMon frame types" : ""), a, telemetry, experiment);
+            Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(hardware))), settings, statistics.NativeEvidence.Length > 0,
+            BenchmarkAnalyzer.HashFile(csv), source + (statistics.NativeEvidence == "FrameType" ? "; native rendering from PresentMon frame types" : ""), statistics, telemetry, experiment);
     }
 
     private static int Number(TextBox box, string name) => int.TryParse(box.Text, out var value) ? value : throw new InvalidOperationException($"Enter a whole number for {name}.");

@@ -34,7 +34,7 @@ public partial class MainWindow
         ("Custom", ProfileSet.None, "Tick exactly what you want below. Changes that need a restart, and security changes, are only ever applied when you tick them yourself."),
     ];
 
-    private async void ExportSupport(object s, RoutedEventArgs e) => await Run(async () =>
+    private async void ExportSupport(object sender, RoutedEventArgs e) => await Run(async () =>
     {
         SaveFileDialog save = new() { FileName = "EvmeTro-support.json", Filter = "Local JSON report (*.json)|*.json" };
         // ShowDialog returns null or false when the user cancels, and then nothing is written or

@@ -18,7 +18,7 @@ public partial class MainWindow : Window
     private void SelectProfile()
     {
         if (ProfileText is null) return;
-        var (label, set, note) = Profile;
+        var (_, set, note) = Profile;
         ProfileText.Text = note;
         if (set != ProfileSet.None)
             foreach (var row in _rows)
@@ -100,19 +100,19 @@ public partial class MainWindow : Window
         RefreshJournalData();
     }
 
-    private async void RefreshPlan(object s, RoutedEventArgs e) => await Run(async () =>
+    private async void RefreshPlan(object sender, RoutedEventArgs e) => await Run(async () =>
     {
         await CheckAll();
         Notify(Kind.Success, "Checked every setting again.");
     });
 
-    private void SelectNone(object s, RoutedEventArgs e)
+    private void SelectNone(object sender, RoutedEventArgs e)
     {
         ProfileCustom.IsChecked = true;
         foreach (var row in _rows) row.Include = false;
     }
 
-    private async void Optimize(object s, RoutedEventArgs e) => await Run(async () =>
+    private async void Optimize(object sender, RoutedEventArgs e) => await Run(async () =>
     {
         var ids = _rows.Where(r => r.Include && r.Actionable).Select(r => r.Id).ToArray();
         if (ids.Length == 0)
@@ -259,7 +259,7 @@ public partial class MainWindow : Window
             Notify(Kind.Info, "Undoing system settings needs Windows permission. Look for the UAC prompt (it may flash in the taskbar).");
     }
 
-    private async void EndSession(object s, RoutedEventArgs e) => await Run(async () =>
+    private async void EndSession(object sender, RoutedEventArgs e) => await Run(async () =>
     {
         ExplainApproval(temporaryOnly: true);
         await Task.Run(() => _engine.RestoreAsync(temporaryOnly: true, token: _operation!.Token));

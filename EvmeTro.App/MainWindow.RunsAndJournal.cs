@@ -26,7 +26,7 @@ public partial class MainWindow
         ApplyContinueButton.Content = external is null ? "Apply changes and continue" : "Continue on Overclock";
         RevertExperimentButton.Content = external is null ? "Undo these changes" : "Restore in vendor app";
         RefreshTuningMeasurement();
-        var buttons = new[] { Step1, Step2, Step3, Step4 };
+        var steps = new[] { Step1, Step2, Step3, Step4 };
         // With no experiment the index is -1, so no step is highlighted or green and all four stay
         // grey.
         var index = experiment?.Phase switch
@@ -37,13 +37,13 @@ public partial class MainWindow
             ExperimentPhase.Complete => 3,
             _ => -1
         };
-        for (var i = 0; i < buttons.Length; i++)
+        for (var i = 0; i < steps.Length; i++)
         {
-            buttons[i].Background = i == index ? (Brush)FindResource("YayGradient")
+            steps[i].Background = i == index ? (Brush)FindResource("YayGradient")
                 : i < index ? Palette.GreenBg : (Brush)FindResource("Surface2");
-            // Each step button is assumed to hold a single TextBlock as its child; any other child
-            // makes this cast throw.
-            var text = (TextBlock)buttons[i].Child;
+            // Each step is assumed to hold a single TextBlock as its child; any other child makes
+            // this cast throw.
+            var text = (TextBlock)steps[i].Child;
             text.Foreground = i == index ? (Brush)FindResource("AccentInk")
                 : i < index ? Palette.Green : Palette.Grey;
         }
@@ -85,11 +85,11 @@ public partial class MainWindow
 
     private static string Average(IReadOnlyList<BenchmarkRun> runs, string group)
     {
-        var x = runs.Where(r => r.Group == group).ToArray();
+        var groupRuns = runs.Where(r => r.Group == group).ToArray();
         // The proxy note appears if even one run in the group is a presentation proxy, because the
         // average then mixes proxy data.
-        return x.Length == 0 ? "no runs" : $"{x.Average(r => r.Statistics.NativeFps ?? r.Statistics.PresentationFps):F0} FPS, 1% low {x.Average(r => r.Statistics.NativeOnePercentLow ?? r.Statistics.OnePercentLow):F0}" +
-            (x.All(r => r.Statistics.NativeFps is not null) ? "" : " (presentation proxy)");
+        return groupRuns.Length == 0 ? "no runs" : $"{groupRuns.Average(r => r.Statistics.NativeFps ?? r.Statistics.PresentationFps):F0} FPS, 1% low {groupRuns.Average(r => r.Statistics.NativeOnePercentLow ?? r.Statistics.OnePercentLow):F0}" +
+            (groupRuns.All(r => r.Statistics.NativeFps is not null) ? "" : " (presentation proxy)");
     }
 
     private static string Bottleneck(IReadOnlyList<BenchmarkRun> runs)
@@ -110,12 +110,12 @@ public partial class MainWindow
     /// NotEnoughRuns and NotComparable both show the comparison's reason. A null comparison or an unknown
     /// verdict gives an empty string.
     /// </summary>
-    private static string Explain(Comparison? c) => c?.Verdict switch
+    private static string Explain(Comparison? comparison) => comparison?.Verdict switch
     {
         Verdict.Improved => "A real improvement, bigger than the normal run-to-run wobble.",
         Verdict.Regression => "Worse, beyond the normal run-to-run wobble.",
         Verdict.NoMeasurableEffect => "No difference beyond the normal run-to-run wobble (the larger of 2% or three combined standard errors).",
-        _ => c is { Verdict: Verdict.NotEnoughRuns or Verdict.NotComparable } ? "The runs couldn't be compared: " + c.Reason : ""
+        _ => comparison is { Verdict: Verdict.NotEnoughRuns or Verdict.NotComparable } ? "The runs couldn't be compared: " + comparison.Reason : ""
     };
 
     private void RefreshRuns()
@@ -146,18 +146,18 @@ public partial class MainWindow
 
     private void SelectedRunChanged(object sender, SelectionChangedEventArgs e)
     {
-        if (RunList.SelectedItem is BenchmarkRun r)
-            ComparisonText.Text = $"{r.Statistics.Stream}\nFrame times p50 / p95 / p99 / p99.9: {r.Statistics.P50Ms:F2} / {r.Statistics.P95Ms:F2} / {r.Statistics.P99Ms:F2} / {r.Statistics.P999Ms:F2} ms · spikes over 33 ms: {r.Statistics.SpikesOver33Ms}, over 50 ms: {r.Statistics.SpikesOver50Ms}\n" +
-                $"Native rendering: {(r.Statistics.NativeEvidence == "FrameType" ? "every frame rendered by the game (PresentMon frame types)" : r.FrameGenerationOff ? "confirmed by you" : r.Statistics.GeneratedFrames > 0 ? $"{r.Statistics.GeneratedFrames} generated frames present, so this is a presentation proxy" : "unconfirmed, so this is a presentation proxy")}\n" +
-                $"CPU busy {r.Statistics.CpuBusyMs?.ToString("F2") ?? "?"} ms, GPU busy {r.Statistics.GpuBusyMs?.ToString("F2") ?? "?"} ms per frame → limited by {r.Bound}. Display latency {r.Statistics.DisplayLatencyMs?.ToString("F1") ?? "unavailable"} ms.\n" +
-                $"Input latency: {r.InputLatency}.\nSensors: {r.Sensors}.\nGame {r.GameVersion}. Settings: {r.Settings}\n{r.Source}";
+        if (RunList.SelectedItem is BenchmarkRun run)
+            ComparisonText.Text = $"{run.Statistics.Stream}\nFrame times p50 / p95 / p99 / p99.9: {run.Statistics.P50Ms:F2} / {run.Statistics.P95Ms:F2} / {run.Statistics.P99Ms:F2} / {run.Statistics.P999Ms:F2} ms · spikes over 33 ms: {run.Statistics.SpikesOver33Ms}, over 50 ms: {run.Statistics.SpikesOver50Ms}\n" +
+                $"Native rendering: {(run.Statistics.NativeEvidence == "FrameType" ? "every frame rendered by the game (PresentMon frame types)" : run.FrameGenerationOff ? "confirmed by you" : run.Statistics.GeneratedFrames > 0 ? $"{run.Statistics.GeneratedFrames} generated frames present, so this is a presentation proxy" : "unconfirmed, so this is a presentation proxy")}\n" +
+                $"CPU busy {run.Statistics.CpuBusyMs?.ToString("F2") ?? "?"} ms, GPU busy {run.Statistics.GpuBusyMs?.ToString("F2") ?? "?"} ms per frame → limited by {run.Bound}. Display latency {run.Statistics.DisplayLatencyMs?.ToString("F1") ?? "unavailable"} ms.\n" +
+                $"Input latency: {run.InputLatency}.\nSensors: {run.Sensors}.\nGame {run.GameVersion}. Settings: {run.Settings}\n{run.Source}";
     }
 
     private void CompareBenchmarks(object sender, RoutedEventArgs e) => ComparisonText.Text =
-        BenchmarkAnalyzer.Compare((_benchmarks.Current ?? _benchmarks.Document.Experiments.LastOrDefault()) is { } x
-            ? _benchmarks.RunsOf(x) : _benchmarks.Document.Runs);
+        BenchmarkAnalyzer.Compare((_benchmarks.Current ?? _benchmarks.Document.Experiments.LastOrDefault()) is { } experiment
+            ? _benchmarks.RunsOf(experiment) : _benchmarks.Document.Runs);
 
-    private (string, string, int, int, string, string, bool) Metadata()
+    private (string Group, string Scene, int Duration, int Warmup, string GameVersion, string Settings, bool Native) Metadata()
     {
         // Short-circuit order matters: warmup is parsed only after the duration is valid, and
         // either failure raises the same message.

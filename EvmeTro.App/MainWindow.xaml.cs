@@ -18,7 +18,7 @@ namespace EvmeTro.App;
 
 public partial class MainWindow : Window
 {
-	private readonly System.Windows.Threading.DispatcherTimer _clockTimer = new() { Interval = TimeSpan.FromSeconds(2) };
+	private readonly DispatcherTimer _clockTimer = new() { Interval = TimeSpan.FromSeconds(2) };
 	private readonly Dictionary<GpuVendor, string> _tuningToolPaths = [];
 	private readonly ChangeEngine _engine = AppPaths.Engine(LicenseSession.Current);
 	private readonly DispatcherTimer _licenseTimer = new() { Interval = TimeSpan.FromSeconds(60) };
@@ -274,7 +274,7 @@ public partial class MainWindow : Window
 			(NavHome, PageHome), (NavFortnite, PageFortnite), (NavMeasure, PageMeasure), (NavSystem, PageSystem),
 			(NavOverclock, PageOverclock), (NavRestore, PageRestore)
 		];
-		foreach ((RadioButton Nav, FrameworkElement Page) in navigation) Page.Visibility = Nav.IsChecked == true ? Visibility.Visible : Visibility.Collapsed;
+		foreach (var (nav, page) in navigation) page.Visibility = nav.IsChecked == true ? Visibility.Visible : Visibility.Collapsed;
 		// If no nav button is checked, the default tuple has a null Nav and the title falls back
 		// to "Home".
 		if (SectionTitle is not null) SectionTitle.Text = navigation.FirstOrDefault(x => x.Nav.IsChecked == true).Nav?.Content?.ToString() ?? "Home";
@@ -302,7 +302,7 @@ public partial class MainWindow : Window
 		Log(message);
 	}
 	public void ShowError(string message) => Notify(Kind.Error, message);
-	private void CloseNotice(object s, RoutedEventArgs e) { _noticeTimer.Stop(); Notice.Visibility = Visibility.Collapsed; }
+	private void CloseNotice(object sender, RoutedEventArgs e) { _noticeTimer.Stop(); Notice.Visibility = Visibility.Collapsed; }
 	private void Log(string message) { LogBox?.AppendText($"{DateTimeOffset.Now:yyyy-MM-dd HH:mm:ss} {message}{Environment.NewLine}"); LogBox?.ScrollToEnd(); }
 	private async Task Run(Func<Task> operation)
 	{
@@ -330,7 +330,7 @@ public partial class MainWindow : Window
 		catch (Exception exception)
 		{
 			App.Record(exception);
-			Notify(kind: Kind.Error, exception.Message);
+			Notify(Kind.Error, exception.Message);
 		}
 		finally
 		{
